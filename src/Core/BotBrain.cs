@@ -485,7 +485,7 @@ namespace DorraVel.Core
                 for (int i = 0; i < sim.Holes.Count; i++)
                 {
                     Hole h = sim.Holes[i];
-                    if (h.Kind != HoleKind.Cheese) continue;
+                    if (h.Kind != HoleKind.Field) continue;
                     // A cheese hole with no cheese and not yet delivered is free to take carried
                     // cheese.
                     if (h.CheeseId >= 0 || h.Delivered) continue;
@@ -507,7 +507,7 @@ namespace DorraVel.Core
             for (int i = 0; i < sim.Holes.Count; i++)
             {
                 Hole h = sim.Holes[i];
-                if (h.Kind != HoleKind.Cheese) continue;
+                if (h.Kind != HoleKind.Field) continue;
                 // A hole that already holds cheese but is not delivered is one to push cheese
                 // into.
                 if (h.CheeseId < 0 || h.Delivered) continue;
@@ -536,7 +536,7 @@ namespace DorraVel.Core
             for (int i = 0; i < sim.Cheeses.Count; i++)
             {
                 Cheese c = sim.Cheeses[i];
-                if (c.State != CheeseState.Loose) continue;
+                if (c.State != CheeseState.Grounded) continue;
                 float d = V3.PlanarDistance(a.Pos, c.Pos);
                 if (d >= cd2) continue;
                 cd2 = d;

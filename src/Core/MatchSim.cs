@@ -2155,7 +2155,7 @@ namespace DorraVel.Core
                     }
                     break;
                 case MatchPhase.Rift:
-                    if (PhaseElapsed >= MatchRules.RiftDuration && Outcome == MatchOutcome.Undecided)
+                    if (PhaseElapsed >= MatchRules.RiftDuration && Outcome == MatchOutcome.None)
                     {
                         // 墙缝期超时只发提示，不封胜负
                         Emit("PHASE_TIMEOUT_PENDING", "墙缝期超时：wiki 无超时判定原文，暂停该判据", -1, -1, 0f);
@@ -2163,7 +2163,7 @@ namespace DorraVel.Core
                     break;
             }
             // 整局超时：结束对局，结果保持未定
-            if (Elapsed >= _matchTimeout && Outcome == MatchOutcome.Undecided)
+            if (Elapsed >= _matchTimeout && Outcome == MatchOutcome.None)
             {
                 Outcome = MatchOutcome.Undecided;
                 Phase = MatchPhase.Ended;
@@ -2318,7 +2318,7 @@ namespace DorraVel.Core
         {
             // Once decided, nothing here runs again. The rift begins on the same tick as the last
             // delivery, before the win checks.
-            if (Outcome != MatchOutcome.Undecided) return;
+            if (Outcome != MatchOutcome.None) return;
             // 奶酪全部送达后进入墙缝阶段
             if (DeliveredCheese >= MatchRules.CheeseCount && Phase == MatchPhase.Transport)
                 BeginRift();
