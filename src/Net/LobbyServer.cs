@@ -17,7 +17,7 @@ namespace DorraVel.Net
     ///
     /// 线协议（DeliveryMethod.ReliableOrdered）：
     ///   C→S  Hello      NetOp.Hello + string ticket + int 协议版本（缺省视为 0 = 老客户端）
-    ///   S→C  Welcome    epoch=0 + you=0 + uid + name + color="" + visibleAi=false + hostToken=""
+    ///   S→C  Welcome    NetOp.Welcome + mode=0 + seat=0 + uid + name + mapName="" + int 协议版本 + isHost=false + roomName=""
     ///   S→C  Reject     NetOp.Reject + string 原因（随后断开）
     ///   C→S  RoomCmd    NetOp.RoomCmd + byte cmd + 参数（1=创建 name=string / 2=加入 roomId=int / 3=刷新；协议 v5）
     ///   S→C  RoomListMsg RoomInfo[]（玩家进大厅时发一次，然后**仅在房列表变更/定期 2s 巡检**时广播——不是每 tick 全量重发）
@@ -159,7 +159,7 @@ namespace DorraVel.Net
                 _nameOf[peer] = jName ?? "";
                 // The peer is not in _peers until SendRoomList below adds it, hence the +1.
                 Console.WriteLine("  [大厅] 接入 " + jName + "(" + jUid + ") · 在场 " + (_peers.Count + 1));
-                NetSerialize.WriteWelcome(_writer, epoch: 0, you: 0, uid: jUid, name: jName, color: "", visibleAi: false, hostToken: "");
+                NetSerialize.WriteWelcome(_writer, mode: 0, seat: 0, uid: jUid, name: jName, mapName: "", isHost: false, roomName: "");
                 peer.Send(_writer, DeliveryMethod.ReliableOrdered);
                 SendRoomList(peer);
             }

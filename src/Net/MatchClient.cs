@@ -308,7 +308,7 @@ namespace DorraVel.Net
         {
             if (!Joined) return false;
             _writer.Reset();
-            _writer.Put((byte)NetOp.KickReq);
+            _writer.Put((byte)NetOp.Kick);
             // The seat is sent as one byte, so values outside 0–255 wrap (for example -1 becomes
             // 255).
             _writer.Put((byte)seat);
@@ -321,7 +321,7 @@ namespace DorraVel.Net
         {
             if (!Joined) return false;
             _writer.Reset();
-            _writer.Put((byte)NetOp.RoleReq);
+            _writer.Put((byte)NetOp.SetRole);
             _writer.Put((byte)seat);
             _writer.Put(wantCat);
             _server.Send(_writer, DeliveryMethod.ReliableOrdered);

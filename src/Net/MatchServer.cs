@@ -549,7 +549,7 @@ namespace DorraVel.Net
             // restarted.
             if (_kickDeadline.ContainsKey(peer)) return;
             _writer.Reset();
-            _writer.Put((byte)NetOp.Kicked);
+            _writer.Put((byte)NetOp.Kick);
             _writer.Put("你被房主移出了房间");
             peer.Send(_writer, DeliveryMethod.ReliableOrdered);
             // The target keeps its seat until the disconnect is handled, about 0.5 s later.

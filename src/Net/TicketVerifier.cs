@@ -1,0 +1,194 @@
+using System;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace DorraVel.Net
+{
+    /// <summary>
+    /// 会话票据：开发票据（uid.过期秒.名字.签名，HMAC-SHA256）与账号站的 HS256 JWT；
+    /// 另带读平铺 JSON 的几个小函数（账号站回答与 JWT 载荷都用）。不依赖引擎。
+    /// </summary>
+    public static class TicketVerifier
+    {
+        public static string Mint(int uid, string name, int ttlSeconds, string secret)
+        {
+            long exp = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ttlSeconds;
+            string body = uid.ToString(CultureInfo.InvariantCulture) + "." + exp.ToString(CultureInfo.InvariantCulture)
+                + "." + B64Url(Encoding.UTF8.GetBytes(name ?? ""));
+            return body + "." + B64Url(Sign(body, secret));
+        }
+
+        public static bool TryVerify(string ticket, string secret, out int uid, out string name, out string error)
+        {
+            uid = 0; name = null; error = "";
+            if (string.IsNullOrEmpty(secret)) { error = "服务端密钥为空"; return false; }
+            string[] parts = (ticket ?? "").Split('.');
+            long exp;
+            byte[] nameBytes, sig;
+            if (parts.Length != 4 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out uid)
+                || !long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out exp)
+                || !TryB64Url(parts[2], out nameBytes) || !TryB64Url(parts[3], out sig))
+            {
+                uid = 0; error = "票据格式错误"; return false;
+            }
+            if (!CryptographicOperations.FixedTimeEquals(sig, Sign(parts[0] + "." + parts[1] + "." + parts[2], secret)))
+            {
+                uid = 0; error = "票据签名不符"; return false;
+            }
+            if (exp <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) { uid = 0; error = "票据已过期"; return false; }
+            name = Encoding.UTF8.GetString(nameBytes);
+            return true;
+        }
+
+        public static bool TryVerifyJwt(string ticket, string secret, out int uid, out string name, out string error)
+        {
+            uid = 0; name = null; error = "";
+            if (string.IsNullOrEmpty(secret)) { error = "服务端密钥为空"; return false; }
+            string[] parts = (ticket ?? "").Split('.');
+            byte[] head, body, sig;
+            if (parts.Length != 3 || !TryB64Url(parts[0], out head) || !TryB64Url(parts[1], out body) || !TryB64Url(parts[2], out sig))
+            {
+                error = "JWT 格式错误"; return false;
+            }
+            string alg = JsonString(Encoding.UTF8.GetString(head), "alg");
+            if (alg != "HS256") { error = "JWT 算法不支持：" + (alg ?? "无"); return false; }
+            if (!CryptographicOperations.FixedTimeEquals(sig, Sign(parts[0] + "." + parts[1], secret)))
+            {
+                error = "JWT 签名不符"; return false;
+            }
+            string claims = Encoding.UTF8.GetString(body);
+            long id, exp;
+            if (!JsonLong(claims, "id", out id) || !JsonLong(claims, "exp", out exp)) { error = "JWT 缺少 id 或 exp"; return false; }
+            if (exp <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) { error = "JWT 已过期"; return false; }
+            uid = (int)id;
+            name = JsonString(claims, "username") ?? "";
+            return true;
+        }
+
+        // ============================== 平铺 JSON ==============================
+
+        public static bool JsonBool(string json, string key, bool fallback)
+        {
+            int i = FindValue(json, key);
+            if (i < 0) return fallback;
+            if (string.CompareOrdinal(json, i, "true", 0, 4) == 0) return true;
+            if (string.CompareOrdinal(json, i, "false", 0, 5) == 0) return false;
+            return fallback;
+        }
+
+        /// <summary>键不存在（或值不是字符串）返回 null。</summary>
+        public static string JsonString(string json, string key)
+        {
+            int i = FindValue(json, key);
+            if (i < 0 || json[i] != '"') return null;
+            return ReadString(json, ref i);
+        }
+
+        /// <summary>整数值（也认带引号的整数）。</summary>
+        public static bool JsonLong(string json, string key, out long value)
+        {
+            value = 0;
+            int i = FindValue(json, key);
+            if (i < 0) return false;
+            string text;
+            if (json[i] == '"') text = ReadString(json, ref i);
+            else
+            {
+                int start = i;
+                while (i < json.Length && json[i] != ',' && json[i] != '}' && !char.IsWhiteSpace(json[i])) i++;
+                text = json.Substring(start, i - start);
+            }
+            return text != null && long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value);
+        }
+
+        /// <summary>顶层对象里 key 的值起点；没有返回 -1。</summary>
+        private static int FindValue(string json, string key)
+        {
+            if (string.IsNullOrEmpty(json)) return -1;
+            int i = json.IndexOf('{');
+            if (i < 0) return -1;
+            i++;
+            while (true)
+            {
+                i = SkipSpace(json, i);
+                if (i >= json.Length || json[i] != '"') return -1;
+                string k = ReadString(json, ref i);
+                if (k == null) return -1;
+                i = SkipSpace(json, i);
+                if (i >= json.Length || json[i] != ':') return -1;
+                i = SkipSpace(json, i + 1);
+                if (i >= json.Length) return -1;
+                if (k == key) return i;
+                // 跳过这个值：字符串、嵌套 {} / []，或到下一个逗号的字面量。
+                int depth = 0;
+                while (i < json.Length)
+                {
+                    char c = json[i];
+                    if (c == '"') { if (ReadString(json, ref i) == null) return -1; continue; }
+                    if (c == '{' || c == '[') depth++;
+                    else if (c == '}' || c == ']') { if (depth == 0) return -1; depth--; }
+                    else if (c == ',' && depth == 0) break;
+                    i++;
+                }
+                if (i >= json.Length) return -1;
+                i++;
+            }
+        }
+
+        private static int SkipSpace(string s, int i)
+        {
+            while (i < s.Length && char.IsWhiteSpace(s[i])) i++;
+            return i;
+        }
+
+        /// <summary>从 s[i]=='"' 读一个字符串并反转义，i 停在收尾引号之后；不完整返回 null。</summary>
+        private static string ReadString(string s, ref int i)
+        {
+            var sb = new StringBuilder();
+            for (i++; i < s.Length; i++)
+            {
+                char c = s[i];
+                if (c == '"') { i++; return sb.ToString(); }
+                if (c != '\\') { sb.Append(c); continue; }
+                if (++i >= s.Length) return null;
+                switch (s[i])
+                {
+                    case 'n': sb.Append('\n'); break;
+                    case 'r': sb.Append('\r'); break;
+                    case 't': sb.Append('\t'); break;
+                    case 'b': sb.Append('\b'); break;
+                    case 'f': sb.Append('\f'); break;
+                    case 'u':
+                        if (i + 4 >= s.Length || !ushort.TryParse(s.Substring(i + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ushort u)) return null;
+                        sb.Append((char)u);
+                        i += 4;
+                        break;
+                    default: sb.Append(s[i]); break; // \" \\ \/
+                }
+            }
+            return null;
+        }
+
+        // ============================== 编码 ==============================
+
+        private static byte[] Sign(string data, string secret)
+        {
+            return HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(data));
+        }
+
+        private static string B64Url(byte[] data)
+        {
+            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        private static bool TryB64Url(string text, out byte[] data)
+        {
+            string s = text.Replace('-', '+').Replace('_', '/');
+            s += new string('=', (4 - s.Length % 4) % 4);
+            data = null;
+            try { data = Convert.FromBase64String(s); return true; }
+            catch (FormatException) { return false; }
+        }
+    }
+}
