@@ -973,7 +973,7 @@ namespace DorraVel.Game
             if (mine.Score != _shownScore) { _shownScore = mine.Score; _scoreText.text = "积分 " + mine.Score; }
 
             // Result panel.
-            if (st.Outcome != MatchOutcome.Ongoing)
+            if (st.Outcome != MatchOutcome.None)
             {
                 _resultPanel.gameObject.SetActive(true);
                 // The score list is rebuilt only on sampled frames. The outcome text below is set
