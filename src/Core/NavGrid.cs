@@ -19,7 +19,8 @@ namespace DorraVel.Core
     /// and rebuilt when a blocker breaks. Blockers are widened by the agent radius. A blocker whose
     /// top is at most JumpTop over the floor leaves its cells passable as jump cells, which cost
     /// more than plain ones. On the upper layer a cell without floor under the whole agent (the
-    /// shaft hole) is blocked like a wall.
+    /// shaft hole) is blocked like a wall. Everything runs in fixed array order, so the same query
+    /// always gives the same path.
     /// </summary>
     public sealed class NavGrid
     {
@@ -34,9 +35,10 @@ namespace DorraVel.Core
         // The jump apex is about 1.41, so the 1.1 chassis is still jumped and the 1.8 rock is not.
         private const float JumpTop = 1.2f;
         private const float JumpCost = 3f;
+        // A weighted estimate searches far fewer cells; string pulling straightens the result.
         private const float Greed = 1.5f;
         private const int SnapRings = 16;
-        private const byte Open = 0;
+        // Cell kinds: 0 is plain floor.
         private const byte Low = 1;
         private const byte Solid = 2;
 
@@ -312,8 +314,8 @@ namespace DorraVel.Core
         }
 
         /// <summary>
-        /// The neighbour of c in direction d, or -1 when it is off the grid or blocked. A diagonal
-        /// step also needs both cells beside it passable, so paths never cut a corner.
+        /// The neighbour of cell (x, z) in direction d, or -1 when it is off the grid or blocked.
+        /// A diagonal step also needs both cells beside it passable, so paths never cut a corner.
         /// </summary>
         private int Neighbour(Grid g, int x, int z, int d)
         {
