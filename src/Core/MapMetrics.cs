@@ -4,7 +4,7 @@ namespace DorraVel.Core
 {
     public static class MapMetrics
     {
-        /// <summary>Floor height of each layer: 0 and 6.2.</summary>
+        /// <summary>Layer l has its floor at l * 6.2: 0 and 6.2.</summary>
         const float LayerHeight = 6.2f;
 
         /// <summary>

@@ -131,10 +131,12 @@ namespace DorraVel.Tests
             carrier.Pos = sim.Holes[sim.FieldHoleCount].Pos;
             Tick(sim, 1, new AgentCommand { InteractPressed = true });
             Assert.Equal(0, carrier.CarriedCheeseId);
+            // Standing right on the hole's point leaves the cheese there, not at NaN.
             Hole hole = sim.Holes[0];
-            carrier.Pos = hole.Pos + hole.Facing;
+            carrier.Pos = hole.Pos;
             Tick(sim, 1, new AgentCommand { InteractPressed = true });
             Assert.Equal(CheeseState.Inserted, first.State);
+            Assert.Equal(hole.Pos.x, first.Pos.x);
             Assert.Equal(first.Id, hole.CheeseId);
             Assert.Equal(first.Id, carrier.PushingCheeseId);
 
@@ -208,6 +210,16 @@ namespace DorraVel.Tests
             Rocket rocket = sim.Rockets[0];
             Assert.InRange(rocket.Timer, MatchRules.RocketInitialTimer - MatchRules.RocketBindPenalty - 0.1f, MatchRules.RocketInitialTimer - MatchRules.RocketBindPenalty);
 
+            // A second, wounded rat cannot go onto the busy rocket.
+            Agent cat = sim.Cat, second = sim.Agents[3];
+            second.Pos = rocket.Pos + new V3(0f, 0f, 2.4f);
+            second.Hp = 1f;
+            ClawUntilDowned(sim, second);
+            Tick(sim, 0, new AgentCommand { InteractPressed = true });
+            Tick(sim, 0, new AgentCommand { InteractPressed = true });
+            Assert.Equal(AgentState.Carried, second.State);
+            Assert.Equal(-1, cat.BindingRocketId);
+
             // A teammate in range presses once and frees the rat after RescueDuration.
             Agent rescuer = sim.Agents[2];
             rescuer.Pos = rocket.Pos + new V3(1.5f, 0f, 0f);
@@ -217,20 +229,21 @@ namespace DorraVel.Tests
             Wait(sim, 0.3f);
             Assert.Equal(AgentState.Active, sim.Agents[1].State);
             Assert.True(sim.Agents[1].Invulnerable);
-            Assert.True(rocket.Usable);
             Assert.Equal(1, Count("RAT_RESCUED"));
 
-            // Three rats bound elsewhere burn out their rockets; the third launch ends the match.
-            rescuer.Pos = new V3(-35f, 0f, -36f);
+            // The freed rocket takes the carried rat; two more go up elsewhere, and the third
+            // launch ends the match.
+            Tick(sim, 0, new AgentCommand { InteractPressed = true });
+            Wait(sim, MatchRules.RocketBindDuration);
+            Assert.Equal(AgentState.Bound, second.State);
             DownGrabBind(sim, 2, 1);
-            DownGrabBind(sim, 3, 2);
-            DownGrabBind(sim, 4, 3);
+            DownGrabBind(sim, 4, 2);
             Assert.Equal(MatchOutcome.None, sim.Outcome);
             for (int i = 0; i < 3000 && sim.Phase != MatchPhase.Ended; i++) Tick(sim);
             Assert.Equal(MatchOutcome.CatWin, sim.Outcome);
             Assert.Equal(3, sim.EliminatedCount);
             Assert.Equal(3, Count("RAT_ELIMINATED"));
-            Assert.True(sim.Rockets[1].Gone && sim.Rockets[2].Gone && sim.Rockets[3].Gone);
+            Assert.True(sim.Rockets[0].Gone && sim.Rockets[1].Gone && sim.Rockets[2].Gone);
             Assert.Equal("MATCH_END", _log[_log.Count - 1].Code);
         }
 
