@@ -1,13 +1,12 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
+using System.Net.NetworkInformation;
 using System.Threading;
 using DorraVel.Common;
 using DorraVel.Game;
 using DorraVel.Net;
+using DorraVel.Server;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -18,61 +17,29 @@ namespace DorraVel.Tests
     public class GameOnlineTests : IDisposable
     {
         const string Secret = "game-online-secret";
+        static readonly int SitePort = Enumerable.Range(17590, 10).First(p => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == p));
+        readonly NetLobbyTests.PortHold _ports = new NetLobbyTests.PortHold();
 
         public void Dispose()
         {
             // Destroys the lobby or the match, which disposes the client it holds.
             EngineHost.Reset();
+            _ports.Dispose();
         }
 
-        /// <summary>Account-site stand-in for the tests: alice / alice123 gets an HS256 JWT over Secret.</summary>
-        sealed class Site : IDisposable
+        /// <summary>
+        /// The account-site stand-in, started once for the class and shared by its tests, on a port
+        /// no other test run holds (it listens until the process ends).
+        /// </summary>
+        static GameOnlineTests()
         {
-            readonly HttpListener _http = new HttpListener();
-
-            public Site(int port)
+            string[] args = { "--port", SitePort.ToString(), "--secret", Secret };   // read first: a thread reading a static waits for this constructor
+            new Thread(() =>
             {
-                _http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                _http.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
-            }
-
-            void Serve()
-            {
-                try
-                {
-                    while (true)
-                    {
-                        var ctx = _http.GetContext();
-                        string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                        string reply = body == "username=alice&password=alice123"
-                            ? "{\"success\":true,\"token\":\"" + Jwt(1001, "alice") + "\",\"expires_in\":7200,\"id\":1001,\"username\":\"alice\"}"
-                            : "{\"success\":false,\"error\":\"账号或密码错误\"}";
-                        byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                }
-                catch (Exception) { }   // stopped
-            }
-
-            public static string Jwt(int uid, string name)
-            {
-                string head = B64("{\"alg\":\"HS256\",\"typ\":\"JWT\"}");
-                string claims = B64("{\"id\":" + uid + ",\"username\":\"" + name + "\",\"exp\":" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 7200) + "}");
-                byte[] sig = HMACSHA256.HashData(Encoding.UTF8.GetBytes(Secret), Encoding.ASCII.GetBytes(head + "." + claims));
-                return head + "." + claims + "." + Convert.ToBase64String(sig).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            }
-
-            static string B64(string s)
-            {
-                return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            }
-
-            public void Dispose()
-            {
-                _http.Stop();
-            }
+                try { DorraVel.AccountSite.Program.Main(args); }
+                catch (HttpListenerException) { }   // port taken after all: the logins fail, not the test run
+            }) { IsBackground = true }.Start();
+            for (int i = 0; i < 400 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == SitePort); i++) Thread.Sleep(25);
         }
 
         /// <summary>Runs a server's Tick on its own thread, as the server program's loop does.</summary>
@@ -97,9 +64,7 @@ namespace DorraVel.Tests
         /// <summary>The lobby and its rooms, composed as the server program composes them.</summary>
         static Ticker Lobby(int port, int roomBase)
         {
-            var lobby = new LobbyServer(port, Secret, TicketMode.Jwt,
-                (roomPort, roomName) => new MatchServer(roomPort, Secret, ticketMode: TicketMode.Jwt, roomName: roomName),
-                LobbyServer.MaxRooms, roomBase);
+            LobbyServer lobby = ServerHost.CreateLobby(port, Secret, TicketMode.Jwt, roomBase);
             return new Ticker(lobby.Tick, lobby.Dispose);
         }
 
@@ -120,10 +85,10 @@ namespace DorraVel.Tests
             return EngineHost.AllObjects.First(o => o.name == name && o.activeInHierarchy).GetComponent<T>();
         }
 
-        static void Login(int sitePort, string user, string pass)
+        static void Login(string user, string pass)
         {
             GameBootstrap.LobbyHost = "127.0.0.1";
-            GameBootstrap.AccountUrl = "http://127.0.0.1:" + sitePort;
+            GameBootstrap.AccountUrl = "http://127.0.0.1:" + SitePort;
             GameSoloTests.NewLobby();
             Named<InputField>("UserField").text = user;
             Named<InputField>("PassField").text = pass;
@@ -133,11 +98,10 @@ namespace DorraVel.Tests
         [Fact]
         public void Login_lobby_rooms_and_ready_hand_the_client_to_an_online_match()
         {
-            using (new Site(17590))
             using (Lobby(17500, 17510))
             {
                 GameBootstrap.LobbyPort = 17500;
-                Login(17590, "alice", "alice123");
+                Login("alice", "alice123");
                 var ui = GameSoloTests.Find<LobbyUi>();
                 Assert.True(Until(() => ui.Client != null && ui.Client.InLobby), "in the lobby");
                 Assert.Equal("", Named<InputField>("PassField").text);
@@ -177,15 +141,14 @@ namespace DorraVel.Tests
         [Fact]
         public void A_player_kicked_by_the_host_is_back_in_the_lobby()
         {
-            using (new Site(17592))
             using (Lobby(17530, 17540))
             {
                 GameBootstrap.LobbyPort = 17530;
                 // The host is a bare client: create, then move to the room port as the lobby says.
-                string bobTicket = Site.Jwt(1002, "bob");
+                string bobTicket = TicketVerifierTests.Jwt("HS256", DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 600, Secret, 1002, "\"bob\"");
                 var bob = new MatchClient();
                 bob.Connect("127.0.0.1", 17530, bobTicket);
-                Login(17592, "alice", "alice123");
+                Login("alice", "alice123");
                 var ui = GameSoloTests.Find<LobbyUi>();
                 Assert.True(Until(() => { bob.Poll(); return bob.InLobby && ui.Client != null && ui.Client.InLobby; }));
                 bob.CreateRoom("bob");
@@ -213,23 +176,20 @@ namespace DorraVel.Tests
         [Fact]
         public void A_wrong_password_logs_the_sites_error_and_stays_offline()
         {
-            using (new Site(17591))
-            {
-                Login(17591, "alice", "nope");
-                var ui = GameSoloTests.Find<LobbyUi>();
-                Assert.True(Until(() => Named<Text>("LogBody").text.Contains("账号或密码错误")));
-                EngineHost.Step(1f / 60f);
-                Assert.Null(ui.Client);
-                Assert.False(ui.Busy);
-                Assert.True(Named<Button>("BtnLogin").interactable);
-            }
+            Login("alice", "nope");
+            var ui = GameSoloTests.Find<LobbyUi>();
+            Assert.True(Until(() => Named<Text>("LogBody").text.Contains("账号或密码错误")));
+            EngineHost.Step(1f / 60f);
+            Assert.Null(ui.Client);
+            Assert.False(ui.Busy);
+            Assert.True(Named<Button>("BtnLogin").interactable);
         }
 
         [Fact]
         public void A_direct_start_with_a_dev_ticket_is_seated_and_its_match_runs()
         {
             EngineHost.Reset();
-            var room = new MatchServer(17520, Secret, ticketMode: TicketMode.DevHmac) { RequireReady = false };
+            MatchServer room = ServerHost.CreateRoom(17520, Secret, TicketMode.DevHmac);
             using (new Ticker(room.Tick, room.Dispose))
             {
                 // A scene object: its fields are set before Awake.

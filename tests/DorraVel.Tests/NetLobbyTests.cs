@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using DorraVel.Common;
@@ -19,8 +20,31 @@ namespace DorraVel.Tests
     {
         const string Secret = "lobby-secret";
 
+        /// <summary>
+        /// The network tests' fixed ports are used under one lock file, so the online test classes
+        /// never run at once, nor do two test runs on this machine (their servers would bind the
+        /// same ports and the clients reach the other run's lobby).
+        /// </summary>
+        internal sealed class PortHold : IDisposable
+        {
+            readonly FileStream _lock;
+
+            public PortHold()
+            {
+                var sw = Stopwatch.StartNew();
+                while (_lock == null)
+                {
+                    try { _lock = new FileStream(Path.Combine(Path.GetTempPath(), "DorraVel.Tests.ports"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+                    catch (IOException) { Assert.True(sw.Elapsed.TotalSeconds < 120, "test ports held by another run"); Thread.Sleep(20); }
+                }
+            }
+
+            public void Dispose() { _lock.Dispose(); }
+        }
+
         sealed class Rig : IDisposable
         {
+            readonly PortHold _ports = new PortHold();
             readonly List<Action> _ticks = new List<Action>();
             readonly List<IDisposable> _owned = new List<IDisposable>();
 
@@ -47,7 +71,7 @@ namespace DorraVel.Tests
                 }
             }
 
-            public void Dispose() { foreach (var d in _owned) d.Dispose(); }
+            public void Dispose() { foreach (var d in _owned) d.Dispose(); _ports.Dispose(); }
         }
 
         /// <summary>
