@@ -45,7 +45,6 @@ namespace UnityEngine.Networking
 
         public enum Result
         {
-            InProgress = 0,
             Success = 1,
             ConnectionError = 2,
             ProtocolError = 3

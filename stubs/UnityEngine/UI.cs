@@ -112,7 +112,6 @@ namespace UnityEngine.UI
     {
         public enum ContentType
         {
-            Standard = 0,
             Password = 7
         }
 
@@ -177,7 +176,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize = 0,
             ScaleWithScreenSize = 1
         }
 
