@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace DorraVel.Net
 {
@@ -70,104 +71,44 @@ namespace DorraVel.Net
 
         public static bool JsonBool(string json, string key, bool fallback)
         {
-            int i = FindValue(json, key);
-            if (i < 0) return fallback;
-            if (string.CompareOrdinal(json, i, "true", 0, 4) == 0) return true;
-            if (string.CompareOrdinal(json, i, "false", 0, 5) == 0) return false;
+            JsonElement v;
+            if (!TryValue(json, key, out v)) return fallback;
+            if (v.ValueKind == JsonValueKind.True) return true;
+            if (v.ValueKind == JsonValueKind.False) return false;
             return fallback;
         }
 
         /// <summary>键不存在（或值不是字符串）返回 null。</summary>
         public static string JsonString(string json, string key)
         {
-            int i = FindValue(json, key);
-            if (i < 0 || json[i] != '"') return null;
-            return ReadString(json, ref i);
+            JsonElement v;
+            return TryValue(json, key, out v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         }
 
         /// <summary>整数值（也认带引号的整数）。</summary>
         public static bool JsonLong(string json, string key, out long value)
         {
             value = 0;
-            int i = FindValue(json, key);
-            if (i < 0) return false;
-            string text;
-            if (json[i] == '"') text = ReadString(json, ref i);
-            else
-            {
-                int start = i;
-                while (i < json.Length && json[i] != ',' && json[i] != '}' && !char.IsWhiteSpace(json[i])) i++;
-                text = json.Substring(start, i - start);
-            }
-            return text != null && long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value);
+            JsonElement v;
+            if (!TryValue(json, key, out v)) return false;
+            if (v.ValueKind == JsonValueKind.Number) return v.TryGetInt64(out value);
+            return v.ValueKind == JsonValueKind.String
+                && long.TryParse(v.GetString(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value);
         }
 
-        /// <summary>顶层对象里 key 的值起点；没有返回 -1。</summary>
-        private static int FindValue(string json, string key)
+        /// <summary>顶层对象里 key 的值；不是 JSON 对象或没有这个键返回 false。</summary>
+        private static bool TryValue(string json, string key, out JsonElement value)
         {
-            if (string.IsNullOrEmpty(json)) return -1;
-            int i = json.IndexOf('{');
-            if (i < 0) return -1;
-            i++;
-            while (true)
+            value = default(JsonElement);
+            try
             {
-                i = SkipSpace(json, i);
-                if (i >= json.Length || json[i] != '"') return -1;
-                string k = ReadString(json, ref i);
-                if (k == null) return -1;
-                i = SkipSpace(json, i);
-                if (i >= json.Length || json[i] != ':') return -1;
-                i = SkipSpace(json, i + 1);
-                if (i >= json.Length) return -1;
-                if (k == key) return i;
-                // 跳过这个值：字符串、嵌套 {} / []，或到下一个逗号的字面量。
-                int depth = 0;
-                while (i < json.Length)
-                {
-                    char c = json[i];
-                    if (c == '"') { if (ReadString(json, ref i) == null) return -1; continue; }
-                    if (c == '{' || c == '[') depth++;
-                    else if (c == '}' || c == ']') { if (depth == 0) return -1; depth--; }
-                    else if (c == ',' && depth == 0) break;
-                    i++;
-                }
-                if (i >= json.Length) return -1;
-                i++;
+                JsonElement root = JsonSerializer.Deserialize<JsonElement>(json ?? "");
+                return root.ValueKind == JsonValueKind.Object && root.TryGetProperty(key, out value);
             }
-        }
-
-        private static int SkipSpace(string s, int i)
-        {
-            while (i < s.Length && char.IsWhiteSpace(s[i])) i++;
-            return i;
-        }
-
-        /// <summary>从 s[i]=='"' 读一个字符串并反转义，i 停在收尾引号之后；不完整返回 null。</summary>
-        private static string ReadString(string s, ref int i)
-        {
-            var sb = new StringBuilder();
-            for (i++; i < s.Length; i++)
+            catch (JsonException)
             {
-                char c = s[i];
-                if (c == '"') { i++; return sb.ToString(); }
-                if (c != '\\') { sb.Append(c); continue; }
-                if (++i >= s.Length) return null;
-                switch (s[i])
-                {
-                    case 'n': sb.Append('\n'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case 't': sb.Append('\t'); break;
-                    case 'b': sb.Append('\b'); break;
-                    case 'f': sb.Append('\f'); break;
-                    case 'u':
-                        if (i + 4 >= s.Length || !ushort.TryParse(s.Substring(i + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ushort u)) return null;
-                        sb.Append((char)u);
-                        i += 4;
-                        break;
-                    default: sb.Append(s[i]); break; // \" \\ \/
-                }
+                return false;
             }
-            return null;
         }
 
         // ============================== 编码 ==============================
