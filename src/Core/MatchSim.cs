@@ -2155,7 +2155,7 @@ namespace DorraVel.Core
                     }
                     break;
                 case MatchPhase.Rift:
-                    if (PhaseElapsed >= MatchRules.RiftDuration && Outcome == MatchOutcome.None)
+                    if (PhaseElapsed >= MatchRules.RiftDuration && PhaseElapsed - dt < MatchRules.RiftDuration && Outcome == MatchOutcome.None)
                     {
                         // 墙缝期超时只发提示，不封胜负
                         Emit("PHASE_TIMEOUT_PENDING", "墙缝期超时：wiki 无超时判定原文，暂停该判据", -1, -1, 0f);

@@ -44,7 +44,7 @@ namespace DorraVel.Server
                     room.Tick();
                     string now = "在座 " + room.HumanCount + "/" + MatchServer.MaxSeats + (room.Running ? " 进行中" : " 等待");
                     if (now != last) { Console.WriteLine("[房间] " + now); last = now; }
-                    Thread.Sleep(50);
+                    Thread.Sleep(10);
                 }
                 room.Dispose();
                 return 0;
@@ -56,7 +56,7 @@ namespace DorraVel.Server
                 lobby.Tick();
                 string now = lobby.Describe();
                 if (now != last) { Console.WriteLine("[大厅] " + now); last = now; }
-                Thread.Sleep(50);
+                Thread.Sleep(10);
             }
             lobby.Dispose();
             return 0;

@@ -14,7 +14,7 @@ namespace DorraVel.Player
     /// <summary>
     /// player [--host H] [--port P] [--account URL] [--direct [--dev-secret S | --user U --pass P]]
     /// Commands on stdin, one a line, carried out in order between frames:
-    ///   wait SECONDS · click PATH · type PATH TEXT · key KEYCODE [SECONDS] · mouse BUTTON · screen · quit
+    ///   wait SECONDS · click PATH · type PATH TEXT · key KEYCODE [SECONDS] · mouse BUTTON · look DX DY · wheel DY · screen · quit
     /// </summary>
     static class Program
     {
@@ -158,6 +158,13 @@ namespace DorraVel.Player
                     EngineHost.SetMouseButton(_heldButton.Value, true);
                     _holdFrames = 1;
                     _releaseAt = now;
+                    return true;
+                case "look":
+                    var d = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    EngineHost.MoveMouse(float.Parse(d[0], CultureInfo.InvariantCulture), float.Parse(d[1], CultureInfo.InvariantCulture));
+                    return true;
+                case "wheel":
+                    EngineHost.Scroll(float.Parse(rest, CultureInfo.InvariantCulture));
                     return true;
                 case "screen":
                     PrintScreen();

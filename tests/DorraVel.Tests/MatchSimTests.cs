@@ -76,5 +76,29 @@ namespace DorraVel.Tests
             Assert.Single(log, e => e.Code == "TIMEOUT_PENDING_RULE");
             Assert.Equal("TIMEOUT_PENDING_RULE", log[log.Count - 1].Code);
         }
+
+        [Fact]
+        public void TheRiftTimeoutNoticeComesOnce()
+        {
+            // Bots play up to the rift phase, then every seat idles past RiftDuration.
+            MatchSim sim = new MatchSim(null, 45f, MatchRules.MatchTimeoutTotal);
+            BotBrain bots = new BotBrain(sim.Agents.Count);
+            List<MatchEvent> log = new List<MatchEvent>();
+            while (sim.Phase != MatchPhase.Rift && sim.Phase != MatchPhase.Ended)
+            {
+                sim.ClearCommands();
+                for (int a = 0; a < sim.Agents.Count; a++) bots.Fill(sim, a);
+                sim.Step();
+            }
+            Assert.Equal(MatchPhase.Rift, sim.Phase);
+            sim.ClearCommands();
+            for (int i = 0; i < (MatchRules.RiftDuration + 20f) * 30f && sim.Phase == MatchPhase.Rift; i++)
+            {
+                sim.Step();
+                sim.DrainEvents(log);
+            }
+            Assert.Equal(MatchPhase.Rift, sim.Phase);
+            Assert.Single(log, e => e.Code == "PHASE_TIMEOUT_PENDING");
+        }
     }
 }
