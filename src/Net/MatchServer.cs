@@ -358,6 +358,9 @@ namespace DorraVel.Net
                 cmd.AttackPressed = false;
                 cmd.UseItemPressed = false;
                 cmd.StrugglePressed = false;
+                cmd.DrinkPressed = false;
+                cmd.JumpPressed = false;
+                cmd.HealPressed = false;
                 _commands[seats[i]] = cmd;
             }
         }
@@ -530,8 +533,19 @@ namespace DorraVel.Net
                 int seat;
                 if (!_seatOf.TryGetValue(peer, out seat)) return;
                 var cmd = NetSerialize.ReadCommand(reader, out _);
-                // Only the latest command per seat is kept. Earlier commands that arrived between
-                // ticks are overwritten, and their presses with them.
+                // The latest command per seat is kept, but presses in a stored command that has
+                // not been stepped yet are carried into it, so none is lost between ticks.
+                AgentCommand prev;
+                if (_commands.TryGetValue(seat, out prev))
+                {
+                    cmd.InteractPressed |= prev.InteractPressed;
+                    cmd.AttackPressed |= prev.AttackPressed;
+                    cmd.UseItemPressed |= prev.UseItemPressed;
+                    cmd.StrugglePressed |= prev.StrugglePressed;
+                    cmd.DrinkPressed |= prev.DrinkPressed;
+                    cmd.JumpPressed |= prev.JumpPressed;
+                    cmd.HealPressed |= prev.HealPressed;
+                }
                 _commands[seat] = cmd;
             }
         }

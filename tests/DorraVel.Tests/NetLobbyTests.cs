@@ -159,6 +159,33 @@ namespace DorraVel.Tests
         }
 
         [Fact]
+        public void Room_APressInAnEarlierCommandOfOneStepIsKept()
+        {
+            using (var rig = new Rig())
+            {
+                bool serving = true;
+                LobbyServer lobby = ServerHost.CreateLobby(17080, Secret, TicketMode.DevHmac, 17081);
+                rig.Serve(() => { if (serving) lobby.Tick(); }, lobby);
+                var a = EnterRoom(rig, 17080, TicketVerifier.Mint(1, "甲", 600, Secret), c => c.CreateRoom(""));
+                Assert.True(a.SetRole(a.MySeat, true));
+                rig.Until(() => a.MySeat == 0, "host in the cat seat");
+                Assert.True(a.SetReady(true));
+                rig.Until(() => { a.SendCommand(new AgentCommand()); return a.SnapshotCount > 0; }, "first snapshot");
+                MatchSim sim = null;
+                lobby.ForEachRoom(r => sim = r.Sim);
+                rig.Until(() => sim.Cat.ClawCdLeft <= 0f, "no claw cooldown left from bot input");
+
+                // Both commands go out in one client flush and wait for the same server step.
+                serving = false;
+                a.SendCommand(new AgentCommand { AttackPressed = true });
+                a.SendCommand(new AgentCommand());
+                Thread.Sleep(200);
+                serving = true;
+                rig.Until(() => sim.Cat.ClawCdLeft > 0f, "the cat swings");
+            }
+        }
+
+        [Fact]
         public void RoomMode_DirectClientStartsWithoutReady()
         {
             using (var rig = new Rig())
