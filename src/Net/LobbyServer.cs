@@ -47,6 +47,8 @@ namespace DorraVel.Net
         private readonly int _maxRooms;
         private readonly int _roomPortBase;
         private int _nextRoomId = 1;
+        // AllocPort starts its scan here; a failed bind moves it past that port.
+        private int _portCursor;
         private double _nextSweep;
         private readonly List<RoomEntry> _rooms = new List<RoomEntry>();
         private readonly Dictionary<NetPeer, int> _uidOf = new Dictionary<NetPeer, int>();
@@ -227,6 +229,7 @@ namespace DorraVel.Net
             if (server == null || !server.Listening)
             {
                 if (server != null) server.Dispose();
+                _portCursor = (port - _roomPortBase + 1) % (_maxRooms + 8);
                 SendJoin(peer, 0, 0, "房间端口 " + port + " 启动失败（被占用或权限不足），请稍后再试");
                 return;
             }
@@ -257,10 +260,11 @@ namespace DorraVel.Net
         private int AllocPort()
         {
             // Candidates are base .. base+maxRooms+7, e.g. 7790..7801 with 4 rooms. The spare
-            // ports leave room for a port whose bind failed. Only ports held by current rooms
-            // count as taken.
-            for (int p = _roomPortBase; p < _roomPortBase + _maxRooms + 8; p++)
+            // ports leave room for a port whose bind failed: the scan starts after it and wraps.
+            // Only ports held by current rooms count as taken.
+            for (int k = 0; k < _maxRooms + 8; k++)
             {
+                int p = _roomPortBase + (_portCursor + k) % (_maxRooms + 8);
                 bool taken = false;
                 for (int i = 0; i < _rooms.Count; i++) if (_rooms[i].Port == p) { taken = true; break; }
                 if (!taken) return p;

@@ -131,27 +131,6 @@ namespace DorraVel.Net
                 AutoRecycle = true,
                 UpdateTime = 15,
             };
-            // 指定了本地端口就只绑它；否则随机端口绑定带重试，全失败再交给内核挑。
-            if (LocalPort > 0)
-            {
-                // If the fixed port is taken, the manager is left unstarted and LastError names
-                // the port.
-                if (!_net.Start(LocalPort))
-                {
-                    _server = null;
-                    LastError = $"本地端口 {LocalPort} 被占用";
-                    return;
-                }
-            }
-            else
-            {
-                bool bound = false;
-                // Up to 8 random ports are tried. If all of them fail, Start() with no port lets
-                // the OS choose one.
-                for (int attempt = 0; attempt < 8 && !bound; attempt++)
-                    bound = _net.Start(RandomLocalPort());
-                if (!bound) _net.Start();   // 退化到内核随机端口
-            }
         }
 
         // 本地端口在 32000–51999 之间随机；绑定本身带重试，撞上就换一个。
@@ -196,6 +175,28 @@ namespace DorraVel.Net
             Rooms.Clear();
             // Bumped so list pollers see the cleared Rooms.
             RoomListSeq++;
+            // 指定了本地端口就只绑它；否则随机端口绑定带重试，全失败再交给内核挑。
+            // Bound at the first Connect, so a LocalPort set after construction is used.
+            if (!_net.IsRunning && LocalPort > 0)
+            {
+                // If the fixed port is taken, the manager is left unstarted, nothing is dialed
+                // and LastError names the port.
+                if (!_net.Start(LocalPort))
+                {
+                    _server = null;
+                    LastError = $"本地端口 {LocalPort} 被占用";
+                    return;
+                }
+            }
+            else if (!_net.IsRunning)
+            {
+                bool bound = false;
+                // Up to 8 random ports are tried. If all of them fail, Start() with no port lets
+                // the OS choose one.
+                for (int attempt = 0; attempt < 8 && !bound; attempt++)
+                    bound = _net.Start(RandomLocalPort());
+                if (!bound) _net.Start();   // 退化到内核随机端口
+            }
             // This key string goes out with the connect request, so the server receives exactly
             // this text.
             _server = _net.Connect(host, port, "DorraVel.v1");

@@ -463,14 +463,16 @@ namespace DorraVel.Net
                     SendReject(peer, "鉴权失败：" + error);
                     return;
                 }
+                // A second Hello from a seated peer keeps its seat and gets the Welcome again.
+                bool seated = _seatOf.TryGetValue(peer, out int seat);
                 // This is checked again because the connection-request check ran before any of the
                 // concurrent handshakes took a seat.
-                if (_seatOf.Count >= MaxSeats)
+                if (!seated && _seatOf.Count >= MaxSeats)
                 {
                     SendReject(peer, "席位已满");
                     return;
                 }
-                int seat = AllocSeat();
+                if (!seated) seat = AllocSeat();
                 if (seat < 0)
                 {
                     SendReject(peer, "席位已满");

@@ -540,8 +540,7 @@ namespace DorraVel.Net
             // matching change in ReadCommand.
             if (cmd.HealPressed) { flags |= 128; }
             w.Put(flags);
-            // Target ids travel as one unsigned byte, so 0..255 arrive as sent while -1 arrives as
-            // 255.
+            // Target ids travel as one byte each and are read back signed, so -1 arrives as -1.
             w.Put((byte)cmd.AttackTargetId);
             w.Put((byte)cmd.TargetId);
         }
@@ -561,8 +560,8 @@ namespace DorraVel.Net
             cmd.JumpPressed = (flags & 32) != 0;
             cmd.StruggleHeld = (flags & 64) != 0;
             cmd.HealPressed = (flags & 128) != 0;
-            cmd.AttackTargetId = r.GetByte();
-            cmd.TargetId = r.GetByte();
+            cmd.AttackTargetId = r.GetSByte();
+            cmd.TargetId = r.GetSByte();
             return cmd;
         }
 

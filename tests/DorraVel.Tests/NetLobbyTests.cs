@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using DorraVel.Common;
 using DorraVel.Core;
@@ -131,6 +133,27 @@ namespace DorraVel.Tests
         }
 
         [Fact]
+        public void Lobby_ARoomPortHeldByAnotherProgramIsPassedOver()
+        {
+            using (var rig = new Rig())
+            using (new UdpClient(17101))
+            {
+                LobbyServer lobby = ServerHost.CreateLobby(17100, Secret, TicketMode.DevHmac, 17101);
+                rig.Serve(lobby.Tick, lobby);
+                var c = rig.Connect(17100, TicketVerifier.Mint(1, "甲", 600, Secret));
+                rig.Until(() => c.InLobby, "lobby Welcome");
+                foreach (string error in new[] { "房间端口 17101 启动失败", "" })
+                {
+                    int joinSeq = c.JoinSeq;
+                    Assert.True(c.CreateRoom(""));
+                    rig.Until(() => c.JoinSeq != joinSeq, "RoomJoin");
+                    Assert.StartsWith(error, c.JoinError);
+                }
+                Assert.Equal(17102, c.JoinPort);
+            }
+        }
+
+        [Fact]
         public void Room_StartsWhenAllReady_CommandsMoveTheSeatedAgent()
         {
             using (var rig = new Rig())
@@ -196,6 +219,39 @@ namespace DorraVel.Tests
                 rig.Until(() => c.Joined, "seat");
                 rig.Until(() => c.MatchStarted && c.SnapshotCount > 0, "start without Ready");
             }
+        }
+
+        [Fact]
+        public void Room_AClientOnItsSetLocalPortKeepsItsSeatOnASecondHello()
+        {
+            using (var rig = new Rig())
+            {
+                MatchServer room = ServerHost.CreateRoom(17120, Secret, TicketMode.DevHmac);
+                rig.Serve(room.Tick, room);
+                var c = new MatchClient { LocalPort = 17121 };
+                rig.Serve(c.Poll, c);
+                c.Connect("127.0.0.1", 17120, TicketVerifier.Mint(1, "甲", 600, Secret));
+                rig.Until(() => c.Joined && c.MatchStarted, "seat and start");
+                Assert.Throws<SocketException>(() => new UdpClient(17121));
+
+                int seat = c.MySeat, lobbySeq = c.LobbySeq;
+                typeof(MatchClient).GetField("_helloSent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(c, false);
+                rig.Until(() => c.LobbySeq != lobbySeq, "the roster after a retried Hello");
+                Assert.Equal((seat, 1, 1), (c.MySeat, Humans(c), room.HumanCount));
+                c.Dispose();
+                rig.Until(() => room.HumanCount == 0, "the seat freed on disconnect");
+            }
+        }
+
+        [Fact]
+        public void Command_NoTargetIdsArriveAsMinusOne()
+        {
+            var w = new LiteNetLib.Utils.NetDataWriter();
+            NetSerialize.WriteCommand(w, 7, new AgentCommand { TargetId = -1, AttackTargetId = -1 });
+            var r = new LiteNetLib.Utils.NetDataReader(w);
+            r.GetByte();
+            AgentCommand cmd = NetSerialize.ReadCommand(r, out int tick);
+            Assert.Equal((7, -1, -1), (tick, cmd.TargetId, cmd.AttackTargetId));
         }
 
         [Fact]
