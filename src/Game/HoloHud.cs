@@ -942,7 +942,7 @@ namespace DorraVel.Game
                 }
             }
             if (unused > 0) sb.AppendLine("E 救援：站住按一次即持续");
-            sb.AppendLine("待用 " + occupied + " 座 · 燃烧 " + unused + " 座");
+            sb.AppendLine("待用 " + (occupied - unused) + " 座 · 燃烧 " + unused + " 座");
             _statusText.text = sb.ToString();   // sampled, StringBuilder allows low allocation per sampling
             }   // end if (refreshText)
 

@@ -666,8 +666,9 @@ namespace DorraVel.Game
             }
 
             // In the lobby the counter is blanked here, and SyncRooms then fills it with the room
-            // count.
+            // count; its stamp is reset so it does so even when the room list has not changed.
             _rosterCounter.text = _screen == LobbyScreen.Lobby ? "" : (humans + "/" + SeatCount + " 真人");
+            if (_screen == LobbyScreen.Lobby) _lastRoomSeq = -1;
 
             // _lastIsHost starts false, so the first sync that sees IsHost true logs once. The
             // stamp is updated even outside a room, but the message is only logged inside one.
@@ -931,8 +932,9 @@ namespace DorraVel.Game
             if (Event.current.keyCode != KeyCode.Return && Event.current.keyCode != KeyCode.KeypadEnter) return;
 
             // While connected, Enter only creates a room, and only from the room-name field in the
-            // lobby. Logging in with Enter needs a disconnected client and a focused field. Use()
-            // consumes the event so later GUI handlers ignore it.
+            // lobby. Logging in with Enter needs a disconnected client, a focused field and, as
+            // for the login button, no Busy owner. Use() consumes the event so later GUI handlers
+            // ignore it.
             if (Client != null && Client.Connected)
             {
                 // 大厅态 + 房间名框聚焦 → 按 Enter 即「创建房间」
@@ -943,7 +945,7 @@ namespace DorraVel.Game
                 }
                 return;
             }
-            if (!fieldFocused) return;
+            if (!fieldFocused || Busy) return;
             Event.current.Use();
             DoLogin();
         }
