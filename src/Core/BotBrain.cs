@@ -460,7 +460,8 @@ namespace DorraVel.Core
                     MoveTowards(sim, id, a, rift.Pos, ref cmd);
                     return;
                 }
-                // A mouse carrying an item stops and faces the rift when within throw range of it.
+                // A mouse carrying an item stops, faces the rift and uses the item when within
+                // throw range of it.
                 if (a.CarriedItem != (int)ItemKind.None)
                 {
                     float rd = V3.PlanarDistance(a.Pos, rift.Pos);
@@ -468,6 +469,7 @@ namespace DorraVel.Core
                     {
                         cmd.Move = V3.Zero;
                         cmd.Aim = (rift.Pos - a.Pos).PlanarNormalized;
+                        cmd.UseItemPressed = true;
                         return;
                     }
                 }

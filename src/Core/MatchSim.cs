@@ -207,8 +207,9 @@ namespace DorraVel.Core
         }
 
         /// <summary>
-        /// Step never clears the command array. A pressed flag set once stays pressed on every
-        /// later tick until the caller overwrites it with SetCommand or calls this.
+        /// Step clears nothing in the command array but a use-item press that drops cheese. Any
+        /// other pressed flag set once stays pressed on every later tick until the caller
+        /// overwrites it with SetCommand or calls this.
         /// </summary>
         public void ClearCommands()
         {
@@ -664,7 +665,7 @@ namespace DorraVel.Core
                 // positions are left alone because there is no direction to push along.
                 if (dist >= minD || dist < 1e-4f) continue;
                 V3 n = away.PlanarNormalized;
-                p = o.Pos + n * minD;
+                p = new V3(o.Pos.x + n.x * minD, p.y, o.Pos.z + n.z * minD);
             }
             return p;
         }
@@ -869,9 +870,10 @@ namespace DorraVel.Core
                     a.PickupCheeseId = -1; a.CheesePickupProgress = 0f;
                     if (cmd.UseItemPressed)
                     {
-                        // Dropping uses the use-item button. TickProjectiles skips use-item while
-                        // cheese is carried, so the press never also throws.
+                        // Dropping uses the use-item button and takes the press, so TickProjectiles
+                        // never also throws or lights the hand item with it.
                         DropCheese(a);
+                        _cmds[i].UseItemPressed = false;
                     }
                     else if (cmd.InteractPressed && Phase == MatchPhase.Transport)
                     {
@@ -1676,7 +1678,7 @@ namespace DorraVel.Core
 
         void SpawnIcePatch(V3 at, int ownerId)
         {
-            IcePatches.Add(new IcePatch { Id = IcePatches.Count, Pos = new V3(at.x, 0f, at.z), Radius = MatchRules.IcePatchRadius, Life = MatchRules.IcePatchLife, OwnerId = ownerId });
+            IcePatches.Add(new IcePatch { Id = IcePatches.Count, Pos = at, Radius = MatchRules.IcePatchRadius, Life = MatchRules.IcePatchLife, OwnerId = ownerId });
             Emit("ICE_PATCH", "冰块破碎生成冰面", ownerId, -1, MatchRules.IcePatchLife);
         }
 
@@ -1684,7 +1686,7 @@ namespace DorraVel.Core
         {
             V3 p = a.Pos + forward * MatchRules.TrapPlaceDistance;
             // Trap ids equal their index; ReleaseFromTrap looks traps up by id.
-            Traps.Add(new Trap { Id = Traps.Count, Pos = new V3(p.x, 0f, p.z), Yaw = YawOf(forward), OwnerId = a.Id });
+            Traps.Add(new Trap { Id = Traps.Count, Pos = new V3(p.x, a.Pos.y, p.z), Yaw = YawOf(forward), OwnerId = a.Id });
             Emit("TRAP_PLACED", "布下老鼠夹", a.Id, -1);
         }
 
@@ -2008,7 +2010,7 @@ namespace DorraVel.Core
             for (int i = 0; i < Map.Blockers.Count; i++)
             {
                 Aabb b = Map.Blockers[i];
-                if (b.Height <= next.y) continue; // 全程在其上方飞过
+                if (b.Broken || !SimMath.BlocksAt(b, next.y)) continue; // 已毁，或在其上方/下方飞过
                 if (next.x < b.minX || next.x > b.maxX || next.z < b.minZ || next.z > b.maxZ) continue;
                 hitWall = true; break;
             }

@@ -168,8 +168,22 @@ namespace DorraVel.Tests
             Assert.Equal(MatchRules.RiftPlateCount, sim.RiftPlates.Count);
             Assert.True(V3.PlanarDistance(sim.Cat.Pos, sim.Rifts[0].Pos) < MatchRules.RiftCatWarpRadius + 0.5f);
 
-            // Fruit from the plates breaks the rift; escaping before that is impossible.
+            // A bot mouse with ice in throw range of the rift, and no cat near, throws at it.
             Rift rift = sim.Rifts[0];
+            BotBrain bots = new BotBrain(sim.Agents.Count);
+            sim.Cat.Pos = new V3(-30f, 0f, 30f);
+            sim.Agents[2].Pos = rift.Pos + new V3(0f, 0f, 5f);
+            sim.GiveItem(2, ItemKind.Ice);
+            for (int i = 0; i < 30; i++)
+            {
+                sim.ClearCommands();
+                bots.Fill(sim, 2);
+                sim.Step();
+                sim.DrainEvents(_log);
+            }
+            Assert.Contains(_log, e => e.Code == "RIFT_HIT" && e.Value == MatchRules.RiftDamage_Ice);
+
+            // Fruit from the plates breaks the rift; escaping before that is impossible.
             sim.Agents[4].Pos = rift.Pos;
             Tick(sim);
             Assert.Equal(AgentState.Active, sim.Agents[4].State);
@@ -200,6 +214,62 @@ namespace DorraVel.Tests
             int tick = sim.Tick;
             Tick(sim);
             Assert.Equal(tick, sim.Tick);
+        }
+
+        [Fact]
+        public void TheUsePressThatDropsCheeseKeepsTheHandItem()
+        {
+            MatchSim sim = Transport();
+            Agent rat = sim.Agents[1];
+            rat.Pos = sim.Cheeses[0].Pos + new V3(1f, 0f, 0f);
+            Tick(sim, 1, new AgentCommand { InteractPressed = true });
+            Wait(sim, MatchRules.CheesePickupDuration + 0.1f);
+            Assert.Equal(0, rat.CarriedCheeseId);
+            sim.GiveItem(1, ItemKind.Ice);
+            Tick(sim, 1, new AgentCommand { UseItemPressed = true, Aim = North });
+            Assert.Equal(-1, rat.CarriedCheeseId);
+            Assert.Empty(sim.Projectiles);
+            Assert.Equal((int)ItemKind.Ice, rat.CarriedItem);
+        }
+
+        [Fact]
+        public void ItemsActOnTheFloorTheyAreUsedOn()
+        {
+            MatchSim sim = Transport();
+            V3 east = new V3(1f, 0f, 0f);
+
+            // A trap set on the upper floor catches the rat there, not the one below it.
+            sim.Cat.Pos = new V3(-10f, 6.2f, 3f);
+            sim.GiveItem(0, ItemKind.MouseTrap);
+            Tick(sim, 0, new AgentCommand { UseItemPressed = true, Aim = east });
+            sim.Agents[1].Pos = new V3(-8.8f, 0f, 3f);
+            sim.Agents[2].Pos = new V3(-8.8f, 6.2f, 3f);
+            Tick(sim);
+            Assert.False(sim.Agents[1].Trapped);
+            Assert.True(sim.Agents[2].Trapped);
+
+            // Ice that lands on the upper floor leaves a patch there that a rat slides on.
+            sim.Agents[3].Pos = new V3(-10f, 6.2f, 12f);
+            sim.GiveItem(3, ItemKind.Ice);
+            Tick(sim, 3, new AgentCommand { UseItemPressed = true, Aim = east });
+            for (int i = 0; i < 30 && sim.IcePatches.Count == 0; i++) Tick(sim);
+            IcePatch ice = sim.IcePatches[0];
+            sim.Agents[4].Pos = new V3(ice.Pos.x, 6.2f, ice.Pos.z);
+            Tick(sim);
+            Assert.True(sim.Agents[4].Sliding);
+
+            // Thrown ice breaks on the west perimeter wall, which has no height of its own, and
+            // flies under the upper rack at (8, 18) on to the lower one at (10, 17).
+            sim.Agents[1].Pos = new V3(-38f, 0f, 20f);
+            sim.GiveItem(1, ItemKind.Ice);
+            Tick(sim, 1, new AgentCommand { UseItemPressed = true, Aim = new V3(-1f, 0f, 0f) });
+            Wait(sim, 1f);
+            Assert.True(sim.IcePatches[1].Pos.x > -40f);
+            sim.Agents[1].Pos = new V3(3f, 0f, 18f);
+            sim.GiveItem(1, ItemKind.Ice);
+            Tick(sim, 1, new AgentCommand { UseItemPressed = true, Aim = east });
+            Wait(sim, 1f);
+            Assert.True(sim.IcePatches[2].Pos.x > 7f);
         }
 
         [Fact]
