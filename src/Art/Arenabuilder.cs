@@ -421,7 +421,7 @@ namespace DorraVel.Art
                 var c = b.Center;
                 var cap = new GameObject("Cap_" + i).transform;
                 cap.SetParent(root, false);
-                cap.localPosition = new Vector3(c.x, 0, c.z);
+                cap.localPosition = new Vector3(c.x, b.BaseY, c.z);
                 // The cap is 0.3 thick and centred 0.15 above the top, so it sits on the wall and
                 // overhangs 0.08 on each side.
                 Brush(cap, "Cap", sx + 0.16f, 0.3f, sz + 0.16f, new Vector3(0, h + 0.15f, 0), _beam);
@@ -479,6 +479,7 @@ namespace DorraVel.Art
                 var c = r.Center;
                 var g = new GameObject("Room_" + r.Name).transform;
                 g.SetParent(root, false);
+                g.localPosition = new Vector3(0, DorraVel.Core.MapMetrics.LayerBase(r.Layer), 0);
 
                 // 这间的底色：很淡的一层
                 Brush(g, "Tint", r.SizeX, 0.004f, r.SizeZ, new Vector3(c.x, markTopY, c.z),

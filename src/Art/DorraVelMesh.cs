@@ -57,8 +57,8 @@ namespace DorraVel.Art
                 int i2 = AddV(verts, norms, uvs, new Vector3(wx, t.y, t.x), side);
                 // Winding is flipped between the two sides so that each face's front points
                 // outward along its own normal.
-                if (A > 0) { tris.Add(i0); tris.Add(i1); tris.Add(i2); }
-                else       { tris.Add(i0); tris.Add(i2); tris.Add(i1); }
+                if (A > 0) { tris.Add(i0); tris.Add(i2); tris.Add(i1); }
+                else       { tris.Add(i0); tris.Add(i1); tris.Add(i2); }
 
                 // 洞：A 侧一份；略微外移 ±0.002 / ±0.0015，避免与侧面重叠闪烁
                 foreach (var hole in Holes)
@@ -95,7 +95,7 @@ namespace DorraVel.Art
             // The slope is perpendicular to (0, BaseZ, HeightY). This literal uses 1 for HeightY,
             // giving ≈ (0, 0.814, 0.581).
             Vector3 rn = new Vector3(0f, BaseZ, 1f).normalized;
-            AddQuad(verts, norms, uvs, tris, r0, r1, r2, r3, rn);
+            AddQuad(verts, norms, uvs, tris, r0, r3, r2, r1, rn);
 
             // Faces share no vertices, so every face keeps a hard normal.
             var mesh = new Mesh();
@@ -153,8 +153,16 @@ namespace DorraVel.Art
                 // Vertex pairs alternate outer (even) and inner (odd). The pair at i = Segments
                 // repeats the first angle, so the seam closes without wrapping indices.
                 int o0 = start + i * 2;
-                tris.Add(o0); tris.Add(o0 + 1); tris.Add(o0 + 3);
-                tris.Add(o0); tris.Add(o0 + 3); tris.Add(o0 + 2);
+                if (normalSign > 0)
+                {
+                    tris.Add(o0); tris.Add(o0 + 1); tris.Add(o0 + 3);
+                    tris.Add(o0); tris.Add(o0 + 3); tris.Add(o0 + 2);
+                }
+                else
+                {
+                    tris.Add(o0); tris.Add(o0 + 3); tris.Add(o0 + 1);
+                    tris.Add(o0); tris.Add(o0 + 2); tris.Add(o0 + 3);
+                }
             }
         }
 
@@ -177,8 +185,8 @@ namespace DorraVel.Art
             }
             for (int i = 0; i < Segments; i++)
             {
-                if (normalSign > 0) { tris.Add(c); tris.Add(start + i); tris.Add(start + i + 1); }
-                else                { tris.Add(c); tris.Add(start + i + 1); tris.Add(start + i); }
+                if (normalSign > 0) { tris.Add(c); tris.Add(start + i + 1); tris.Add(start + i); }
+                else                { tris.Add(c); tris.Add(start + i); tris.Add(start + i + 1); }
             }
         }
     }

@@ -202,11 +202,12 @@ namespace DorraVel.Art
 
         private void Update()
         {
-            // Shaking stops once broken, since the intact model is hidden.
-            if (_intact == null || _broken) return;
+            // Once broken the intact model is hidden, so the shake moves the wreck.
+            var body = _broken ? _wreck : _intact;
+            if (body == null) return;
             if (_shake <= 0f)
             {
-                if (_intact.localPosition != Vector3.zero) _intact.localPosition = Vector3.zero;
+                if (body.localPosition != Vector3.zero) body.localPosition = Vector3.zero;
                 return;
             }
             _shake -= Time.deltaTime;
@@ -214,7 +215,7 @@ namespace DorraVel.Art
             // 0.18 ≈ 0.022 for a hit.
             float amp = Mathf.Max(0f, _shake) * 0.18f;
             float t = Time.time * 46f;
-            _intact.localPosition = new Vector3(Mathf.Sin(t) * amp, 0f, Mathf.Cos(t * 1.7f) * amp);
+            body.localPosition = new Vector3(Mathf.Sin(t) * amp, 0f, Mathf.Cos(t * 1.7f) * amp);
         }
     }
 }
