@@ -241,7 +241,7 @@ namespace DorraVel.Game
         if (ip.Gone) continue;
         var v = Pool(_icePool, ii, PrimitiveType.Cylinder, "IcePatch", _iceMat);
         v.gameObject.SetActive(true);
-        v.position = new Vector3(ip.Pos.x, 0.018f, ip.Pos.z);
+        v.position = new Vector3(ip.Pos.x, ip.Pos.y + 0.018f, ip.Pos.z);
         // The Unity cylinder primitive is 1 unit across, so scaling it to the diameter gives a
         // disc of the patch radius.
         float d = ip.Radius * 2f;
@@ -260,7 +260,7 @@ namespace DorraVel.Game
         if (tr.Gone) continue;
         var v = Pool(_trapPool, ti, PrimitiveType.Cube, "Trap", _trapMat);
         v.gameObject.SetActive(true);
-        v.position = new Vector3(tr.Pos.x, 0.04f, tr.Pos.z);
+        v.position = new Vector3(tr.Pos.x, tr.Pos.y + 0.04f, tr.Pos.z);
         v.rotation = Quaternion.Euler(0f, tr.Yaw, 0f);
         v.localScale = new Vector3(0.8f, 0.08f, 0.8f);
         ti++;

@@ -111,8 +111,7 @@ namespace DorraVel.Net
                 var h = sim.Holes[i];
                 w.Put((byte)h.Id);
                 w.Put((byte)h.Kind);
-                // Holes, rifts, plates, ice patches and traps send only x and z, and the reader
-                // rebuilds y as 0.
+                // Holes, rifts and plates send only x and z, and the reader rebuilds y as 0.
                 w.Put(h.Pos.x); w.Put(h.Pos.z);
                 w.Put(h.Progress);
                 w.Put((sbyte)h.CheeseId);
@@ -203,7 +202,7 @@ namespace DorraVel.Net
             {
                 var p = sim.IcePatches[i];
                 w.Put((byte)p.Id);
-                w.Put(p.Pos.x); w.Put(p.Pos.z);
+                w.Put(p.Pos.x); w.Put(p.Pos.y); w.Put(p.Pos.z);
                 w.Put(p.Radius);
                 w.Put(p.Life);
                 w.Put((byte)p.Contacts);
@@ -215,7 +214,7 @@ namespace DorraVel.Net
             {
                 var tr = sim.Traps[i];
                 w.Put((byte)tr.Id);
-                w.Put(tr.Pos.x); w.Put(tr.Pos.z);
+                w.Put(tr.Pos.x); w.Put(tr.Pos.y); w.Put(tr.Pos.z);
                 w.Put(tr.Yaw);
                 w.Put((sbyte)tr.CaughtAgentId);
                 w.Put(tr.Gone);
@@ -427,7 +426,7 @@ namespace DorraVel.Net
             {
                 var p = st.IcePatches[i];
                 p.Id = r.GetByte();
-                p.Pos = new V3(r.GetFloat(), 0f, r.GetFloat());
+                p.Pos = new V3(r.GetFloat(), r.GetFloat(), r.GetFloat());
                 p.Radius = r.GetFloat();
                 p.Life = r.GetFloat();
                 p.Contacts = r.GetByte();
@@ -440,7 +439,7 @@ namespace DorraVel.Net
             {
                 var tr = st.Traps[i];
                 tr.Id = r.GetByte();
-                tr.Pos = new V3(r.GetFloat(), 0f, r.GetFloat());
+                tr.Pos = new V3(r.GetFloat(), r.GetFloat(), r.GetFloat());
                 tr.Yaw = r.GetFloat();
                 tr.CaughtAgentId = r.GetSByte();
                 tr.Gone = r.GetBool();

@@ -247,6 +247,13 @@ namespace DorraVel.Tests
             Tick(sim);
             Assert.False(sim.Agents[1].Trapped);
             Assert.True(sim.Agents[2].Trapped);
+            var w = new LiteNetLib.Utils.NetDataWriter();
+            DorraVel.Net.NetSerialize.WriteSnapshot(w, sim);
+            var client = new MatchState();
+            var r = new LiteNetLib.Utils.NetDataReader(w);
+            r.GetByte();
+            Assert.True(DorraVel.Net.NetSerialize.ReadSnapshotInto(r, client, sim.Map));
+            Assert.Equal(6.2f, client.Traps[0].Pos.y);
 
             // Ice that lands on the upper floor leaves a patch there that a rat slides on.
             sim.Agents[3].Pos = new V3(-10f, 6.2f, 12f);
