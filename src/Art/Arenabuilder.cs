@@ -940,8 +940,8 @@ namespace DorraVel.Art
                 var spot = map.ItemSpots[i];
                 var item = new GameObject("Item_" + i);
                 item.transform.SetParent(root, false);
-                // Items are placed at ground level. Spot height is not used.
-                item.transform.localPosition = new Vector3(spot.Pos.x, 0, spot.Pos.z);
+                // Items stand on their spot's floor; ItemView bobs them from that height.
+                item.transform.localPosition = new Vector3(spot.Pos.x, spot.Pos.y, spot.Pos.z);
 
                 Color tint;
                 Material mat;

@@ -57,10 +57,12 @@ namespace DorraVel.Art
         private Transform _root;
         private bool      _taken;
         private float     _phase;
+        private float     _baseY;
 
         public void Setup(int id, ItemKind kind, Transform root)
         {
             ItemId = id; Kind = kind; _root = root;
+            _baseY = root.localPosition.y;
             // This staggers the bob so neighbouring items don't move in step. For id 3 the phase
             // is 2.1 rad; for id 10 it is 7 mod 2π ≈ 0.717 rad.
             _phase = (id * 0.7f) % (Mathf.PI * 2f);
@@ -78,8 +80,9 @@ namespace DorraVel.Art
         private void Update()
         {
             if (_taken || _root == null) return;
-            // Height swings between 0.02 and 0.10, with a period of 2π / 2.2 ≈ 2.86 s.
-            float y = 0.06f + Mathf.Sin(Time.time * 2.2f + _phase) * 0.04f;
+            // Height swings between 0.02 and 0.10 above the spot's floor, with a period of
+            // 2π / 2.2 ≈ 2.86 s.
+            float y = _baseY + 0.06f + Mathf.Sin(Time.time * 2.2f + _phase) * 0.04f;
             _root.localPosition = new Vector3(_root.localPosition.x, y, _root.localPosition.z);
             // At 24 degrees per second, one full turn takes 15 s.
             _root.Rotate(0f, 24f * Time.deltaTime, 0f);

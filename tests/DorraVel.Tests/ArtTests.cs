@@ -32,12 +32,13 @@ namespace DorraVel.Tests
         }
 
         [Fact]
-        public void Wall_caps_and_room_floors_sit_on_their_own_base_height()
+        public void Wall_caps_room_floors_and_items_sit_on_their_own_base_height()
         {
             EngineHost.Reset();
             var map = new MatchMap();
             MatchMap.AddBlockAt(map, 0f, 0f, 6f, 0.8f, 6.2f, 3.6f, AabbKind.RoomWall);
             map.Rooms.Add(new RoomDef("Up", -10f, -10f, 10f, 10f, 1));
+            map.ItemSpots.Add(new ItemSpot(5f, 6.2f, 5f, ItemKind.Ice));
             var arena = new GameObject("ArenaBuilder").AddComponent<ArenaBuilder>().Build(map);
 
             var cap = arena.Find("WallCaps").Find("Cap_0");
@@ -46,6 +47,8 @@ namespace DorraVel.Tests
             var room = arena.Find("RoomFloors").Find("Room_Up");
             Assert.Equal(6.2f + 0.006f, room.Find("Tint").position.y, 3);
             Assert.Equal(6.2f + 0.012f, room.Find("EdgeN").position.y, 3);
+            EngineHost.Step(0.1f);
+            Assert.InRange(arena.Find("Items").Find("Item_0").position.y, 6.2f + 0.02f, 6.2f + 0.1f);
             EngineHost.Reset();
         }
     }
