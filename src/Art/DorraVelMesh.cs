@@ -83,8 +83,8 @@ namespace DorraVel.Art
                 Vector3.down);
             // ── 门侧面（z=0）[0] ──
             AddQuad(verts, norms, uvs, tris,
-                new Vector3(-span, 0f, 0f), new Vector3(-span, 1f, 0f),
-                new Vector3(span, 1f, 0f), new Vector3(span, 0f, 0f),
+                new Vector3(-span, 0f, 0f), new Vector3(-span, HeightY, 0f),
+                new Vector3(span, HeightY, 0f), new Vector3(span, 0f, 0f),
                 Vector3.back);
             // ── 背侧斜面 [0] ──
             Vector3 r0 = new Vector3(-span, HeightY, 0f);
@@ -92,9 +92,8 @@ namespace DorraVel.Art
             Vector3 r1 = new Vector3( span, HeightY, 0f);
             Vector3 r2 = new Vector3( span, 0f, BaseZ);
             Vector3 r3 = new Vector3(-span, 0f, BaseZ);
-            // The slope is perpendicular to (0, BaseZ, HeightY). This literal uses 1 for HeightY,
-            // giving ≈ (0, 0.814, 0.581).
-            Vector3 rn = new Vector3(0f, BaseZ, 1f).normalized;
+            // The slope is perpendicular to (0, BaseZ, HeightY), ≈ (0, 0.814, 0.581).
+            Vector3 rn = new Vector3(0f, BaseZ, HeightY).normalized;
             AddQuad(verts, norms, uvs, tris, r0, r3, r2, r1, rn);
 
             // Faces share no vertices, so every face keeps a hard normal.

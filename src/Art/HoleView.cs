@@ -139,9 +139,9 @@ namespace DorraVel.Art
                     if (leaf == null) continue;
                     // A leaf whose closed x is negative slides toward -x. A leaf at exactly 0 or
                     // positive x slides toward +x.
-                    float inner = _closedX[i] < 0f ? -1f : 1f;   // 开门时往两侧外滑
+                    float outward = _closedX[i] < 0f ? -1f : 1f;   // 开门时往两侧外滑
                     var p = leaf.localPosition;
-                    p.x = _closedX[i] + inner * _travel * Mathf.Clamp01(_openT);
+                    p.x = _closedX[i] + outward * _travel * Mathf.Clamp01(_openT);
                     leaf.localPosition = p;
                 }
             }

@@ -358,7 +358,7 @@ namespace DorraVel.Art
                 var r = map.Rooms[i]; var tint = RoomTint(r.Name);
                 // This is the floor height of the room's layer, passed to the lamp as its ground
                 // y.
-                float X = DorraVel.Core.MapMetrics.LayerBase(r.Layer);
+                float floorY = MapMetrics.LayerBase(r.Layer);
                 // Layer 0 lamps hang from the top of the tray rods, 5.2 + 0.7 = 5.9. Lamps on
                 // other layers hang from the main ceiling.
                 float ceilY = (r.Layer == 0) ? TrayHeight + .7f : CeilingHeight;
@@ -366,7 +366,7 @@ namespace DorraVel.Art
                 {
                     // Two lamps hang 9 m either side of the room centre along Z.
                     float z = r.Center.z + (s == 0 ? -9f : 9f);
-                    AddCeilingLamp(root, new Vector3(r.Center.x, X, z), tint, ceilY);
+                    AddCeilingLamp(root, new Vector3(r.Center.x, floorY, z), tint, ceilY);
                 }
             }
         }
@@ -389,7 +389,7 @@ namespace DorraVel.Art
             // The Cylinder primitive is 2 units tall, so a Y scale of rodLen/2 gives a rod exactly
             // rodLen long.
             rod.transform.localScale = new Vector3(.06f, rodLen * .5f, .06f);
-            UnityEngine.Object.Destroy(rod.GetComponent<Collider>());
+            Object.Destroy(rod.GetComponent<Collider>());
             rod.GetComponent<Renderer>().sharedMaterial = _steel;
 
             // The shade, rim and tube hang downward from lampBottom in that order. The 0.10 shade,
@@ -417,7 +417,7 @@ namespace DorraVel.Art
 
                 float sx = Mathf.Max(0.2f, b.SizeX), sz = Mathf.Max(0.2f, b.SizeZ);
                 // 顶面按墙的种类求，不写死
-                float h = DorraVel.Core.MapMetrics.TopOf(b, WallHeight, RackHeight);
+                float h = MapMetrics.TopOf(b, WallHeight, RackHeight);
                 var c = b.Center;
                 var cap = new GameObject("Cap_" + i).transform;
                 cap.SetParent(root, false);
@@ -479,7 +479,7 @@ namespace DorraVel.Art
                 var c = r.Center;
                 var g = new GameObject("Room_" + r.Name).transform;
                 g.SetParent(root, false);
-                g.localPosition = new Vector3(0, DorraVel.Core.MapMetrics.LayerBase(r.Layer), 0);
+                g.localPosition = new Vector3(0, MapMetrics.LayerBase(r.Layer), 0);
 
                 // 这间的底色：很淡的一层
                 Brush(g, "Tint", r.SizeX, 0.004f, r.SizeZ, new Vector3(c.x, markTopY, c.z),
@@ -516,7 +516,7 @@ namespace DorraVel.Art
                 float sx = Mathf.Max(0.2f, b.SizeX), sz = Mathf.Max(0.2f, b.SizeZ);
                 // A positive Height from the level data wins. Zero or less falls back to the top
                 // by kind from MapMetrics.TopOf.
-                float h = b.Height > 0 ? b.Height : DorraVel.Core.MapMetrics.TopOf(b, WallHeight, RackHeight);
+                float h = b.Height > 0 ? b.Height : MapMetrics.TopOf(b, WallHeight, RackHeight);
                 string objName = (b.Kind == AabbKind.Wall && (sx > 70f || sz > 70f) ? "Wall_" : b.Kind.ToString() + "_") + i;
                 var obj = new GameObject(objName);
                 obj.transform.SetParent(root, false);
@@ -800,9 +800,9 @@ namespace DorraVel.Art
                 // Shards are 30–46% of the footprint and 55–90% of the rock height. Their offset
                 // is at most ±0.275 of the footprint.
                 float s = .3f + (float)r.NextDouble() * .16f;
-                float hh2 = h * (.55f + (float)r.NextDouble() * .35f);
-                Brush(root, "Shard" + k, sx * s, hh2, sz * s,
-                    new Vector3(ox * sx * .55f, hh2 * .5f, oz * sz * .55f), _stone)
+                float shardH = h * (.55f + (float)r.NextDouble() * .35f);
+                Brush(root, "Shard" + k, sx * s, shardH, sz * s,
+                    new Vector3(ox * sx * .55f, shardH * .5f, oz * sz * .55f), _stone)
                     .transform.localRotation = Quaternion.Euler(tilt * 18f, (k * 71) % 360, ox * 12f);
             }
             if (isFloor)
@@ -864,12 +864,12 @@ namespace DorraVel.Art
             ringObj.transform.localScale = new Vector3(2.05f, 0.012f, 2.05f);
             Object.Destroy(ringObj.GetComponent<Collider>());
             // 两档材质：平时用房色，另一档用琥珀色
-            var ringYellow = CyberMaterials.Transparent(new Color(tint.r, tint.g, tint.b, 0.35f), tint, 2.2f);
-            // ringYellow carries the kind tint, magenta for nest holes and cyan otherwise.
-            // ringOrange is always amber. HoleView is given both so it can swap between them on
+            var ringFree = CyberMaterials.Transparent(new Color(tint.r, tint.g, tint.b, 0.35f), tint, 2.2f);
+            // ringFree carries the kind tint, magenta for nest holes and cyan otherwise.
+            // ringBusy is always amber. HoleView is given both so it can swap between them on
             // the ring renderer.
-            var ringOrange = CyberMaterials.Transparent(new Color(1f, 0.62f, 0.12f, 0.55f), CyberPalette.Amber, 2.6f);
-            ringObj.GetComponent<Renderer>().sharedMaterial = ringYellow;
+            var ringBusy = CyberMaterials.Transparent(new Color(1f, 0.62f, 0.12f, 0.55f), CyberPalette.Amber, 2.6f);
+            ringObj.GetComponent<Renderer>().sharedMaterial = ringFree;
 
             var plugObj = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             plugObj.name = "CheesePlug";
@@ -885,11 +885,11 @@ namespace DorraVel.Art
 
             // The floor pad uses the same material instance as the ring, 1.1 m in front of the
             // hole in local Z.
-            var pad = Brush(go.transform, "Pad", 1.6f, 0.012f, 0.12f, new Vector3(0, 0.014f, 1.1f), ringYellow);
+            Brush(go.transform, "Pad", 1.6f, 0.012f, 0.12f, new Vector3(0, 0.014f, 1.1f), ringFree);
 
             var view = go.AddComponent<HoleView>();
             view.Setup(id, spot.Kind, ringObj.GetComponent<Renderer>(), plugObj,
-                ringYellow, ringOrange, mouth.GetComponent<Renderer>());
+                ringFree, ringBusy, mouth.GetComponent<Renderer>());
         }
 
         // ═══════════════════════════════════════════ 火箭、道具、虫洞
