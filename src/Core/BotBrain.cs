@@ -115,7 +115,7 @@ namespace DorraVel.Core
             // Each call counts as one tick of 1/30 s. While carried the bot presses interact once
             // every GrabPressGap, which works out to every 4th tick. The reset to 0 when not
             // carried makes the first press land on the first carried tick.
-            _grabPressCd[id] -= 0.033333335f;
+            _grabPressCd[id] -= MatchSim.TickDelta;
             if (_grabPressCd[id] > 0f) return;
             _grabPressCd[id] = GrabPressGap;
             cmd.InteractPressed = true;
@@ -133,7 +133,7 @@ namespace DorraVel.Core
             if (sim.Doors.Count == 0) return;
             if (id >= _doorCd.Length) return;
             // The countdown runs every tick, even when the method returns early below.
-            _doorCd[id] -= 0.033333335f;
+            _doorCd[id] -= MatchSim.TickDelta;
             if (_doorCd[id] > 0f) return;
             // An interact already chosen this tick wins over opening a door. Doors are also opened
             // only while the bot wants to move.
@@ -161,7 +161,7 @@ namespace DorraVel.Core
         private void TryUseItem(MatchSim sim, int id, Agent a, ref AgentCommand cmd)
         {
             if (id >= _useItemCd.Length) return;
-            _useItemCd[id] -= 0.033333335f;
+            _useItemCd[id] -= MatchSim.TickDelta;
             if (_useItemCd[id] > 0f) return;
             if (!a.CanAct) return;
             if (a.CarriedItem == (int)ItemKind.None) return;
@@ -298,7 +298,7 @@ namespace DorraVel.Core
 
         private void ApplySideStep(int id, Agent a, ref AgentCommand cmd)
         {
-            float dt = 0.033333335f;
+            float dt = MatchSim.TickDelta;
             if (!a.CanMove)
             {
                 ResetStuckWindow(id, a);
@@ -640,7 +640,7 @@ namespace DorraVel.Core
             // when the goal is within PatrolReach. A goal exactly at the origin is treated as
             // unset.
             if (id < 0 || id >= _patrolGoal.Length) return;
-            _patrolCd[id] -= 0.033333335f;
+            _patrolCd[id] -= MatchSim.TickDelta;
             if (_patrolCd[id] <= 0f ||
                 _patrolGoal[id].SqrMagnitude < 0.0001f ||
                 V3.PlanarDistance(cat.Pos, _patrolGoal[id]) <= PatrolReach)
@@ -676,7 +676,7 @@ namespace DorraVel.Core
 
             if (cat.CarriedAgentId >= 0)
             {
-                Rocket sealed_ = null;
+                Rocket usable = null;
                 float sd = float.MaxValue;
                 Rocket any = null;
                 float ad = float.MaxValue;
@@ -686,10 +686,10 @@ namespace DorraVel.Core
                     float d = V3.PlanarDistance(cat.Pos, r.Pos);
                     // A carrying cat prefers the nearest usable rocket and falls back to the
                     // nearest one not gone. With none it patrols.
-                    if (r.Usable && d < sd) { sd = d; sealed_ = r; }
+                    if (r.Usable && d < sd) { sd = d; usable = r; }
                     if (!r.Gone && d < ad) { ad = d; any = r; }
                 }
-                Rocket bind = sealed_ != null ? sealed_ : any;
+                Rocket bind = usable != null ? usable : any;
                 if (bind == null) { Patrol(sim, id, cat, ref cmd); return; }
                 float stopD = MoveTowards(sim, id, cat, bind.Pos, ref cmd);
                 if (stopD <= MatchRules.BindRadius)
@@ -812,10 +812,10 @@ namespace DorraVel.Core
         private float MoveTowards(MatchSim sim, int id, Agent a, V3 target, ref AgentCommand cmd)
         {
             // While standing on a moving elevator the bot holds still, whatever the target.
-            bool arenaElevator = sim.Elevator != null && sim.Elevator.Moving &&
+            bool ridingElevator = sim.Elevator != null && sim.Elevator.Moving &&
                                 sim.Elevator.CoversXZ(a.Pos, 0.05f) &&
                                 id >= 0 && id < _path.Length;
-            if (arenaElevator)
+            if (ridingElevator)
                 return RideElevator(sim, id, a, ref cmd);
 
             int layer = MapMetrics.LayerOf(a.Pos.y);
@@ -863,7 +863,7 @@ namespace DorraVel.Core
                 _pathGoal[id] = target;
                 _repathCd[id] = RepathInterval;
             }
-            else _repathCd[id] -= 0.033333335f;
+            else _repathCd[id] -= MatchSim.TickDelta;
 
             // A failed search falls back to walking straight at the target.
             if (!_pathValid[id] || _path[id].Count == 0)
@@ -898,26 +898,26 @@ namespace DorraVel.Core
             Elevator e = sim.Elevator;
             int layerA = MapMetrics.LayerOf(a.Pos.y);
             float yA = MapMetrics.LayerBase(layerA);
-            V3 pillar = new V3(e.Center.x, 0f, e.Center.z);
+            V3 shaftCenter = new V3(e.Center.x, 0f, e.Center.z);
 
             if (e.CoversXZ(a.Pos, 0.05f))
             {
                 cmd.Move = V3.Zero;
-                // RepathInterval doubles here as the height tolerance. The elevator counts as
-                // level with this layer when its Y is within 0.35 of the layer base.
-                if (!e.Moving && System.Math.Abs(e.Y - yA) <= RepathInterval)
+                // The elevator counts as level with this layer when its Y is within 0.35 of the
+                // layer base.
+                if (!e.Moving && System.Math.Abs(e.Y - yA) <= 0.35f)
                     cmd.InteractPressed = true;
                 // The huge return value keeps every caller's "within radius" check false while the
                 // elevator is being used, so no pickup, bind or insert fires mid-ride.
                 return 1000000f;
             }
 
-            bool commit = System.Math.Abs(e.Y - yA) <= RepathInterval;
-            PathStep(sim, id, a, pillar, layerA, ref cmd);
-            // When the elevator is idle on another layer and the bot is within 3.2 of the pillar,
-            // it presses interact to call the elevator.
-            if (!commit && !e.Moving &&
-               V3.PlanarDistance(a.Pos, pillar) <= 3.2f)
+            bool carOnLayer = System.Math.Abs(e.Y - yA) <= 0.35f;
+            PathStep(sim, id, a, shaftCenter, layerA, ref cmd);
+            // When the elevator is idle on another layer and the bot is within 3.2 of the shaft
+            // centre, it presses interact to call the elevator.
+            if (!carOnLayer && !e.Moving &&
+               V3.PlanarDistance(a.Pos, shaftCenter) <= 3.2f)
                 cmd.InteractPressed = true;
             return 1000000f;
         }

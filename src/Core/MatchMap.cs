@@ -161,7 +161,7 @@ namespace DorraVel.Core
 
             AddBlock(m, 10f, 8f, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
             AddBlock(m, 10f, 17f, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
-            AddBlock(m, 10f, ElevatorZ, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
+            AddBlock(m, 10f, 26f, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
             AddBlock(m, 27f, 11f, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
             AddBlock(m, 27f, 24f, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
             AddBlock(m, 10f, -10f, 3.2f, 2.4f, 4.2f, AabbKind.Rack);
@@ -208,7 +208,7 @@ namespace DorraVel.Core
             m.CatSpawn = new V3(-20f, 0f, 18f);
             m.RatSpawns.Add(new V3(-37f, 0f, -35.7f));
             m.RatSpawns.Add(new V3(-35.5f, 0f, -35.7f));
-            m.RatSpawns.Add(new V3(ElevatorX, 0f, -35.7f));
+            m.RatSpawns.Add(new V3(-33f, 0f, -35.7f));
             m.RatSpawns.Add(new V3(-31f, 0f, -35.7f));
 
             // The last two arguments point away from the wall into the arena; for example, holes
@@ -225,7 +225,7 @@ namespace DorraVel.Core
             m.NestHoles.Add(new HoleSpot(-37f, -40f, 0f, 1f, HoleKind.Nest));
             m.NestHoles.Add(new HoleSpot(-31f, -40f, 0f, 1f, HoleKind.Nest));
             m.NestHoles.Add(new HoleSpot(-40f, -36f, 1f, 0f, HoleKind.Nest));
-            m.NestHoles.Add(new HoleSpot(-40f, ElevatorX, 1f, 0f, HoleKind.Nest));
+            m.NestHoles.Add(new HoleSpot(-40f, -33f, 1f, 0f, HoleKind.Nest));
             // This hole sits on the inner face of the north nest wall at z = -31.4, facing -z into
             // the nest.
             m.NestHoles.Add(new HoleSpot(-34.2f, -31.4f, 0f, -1f, HoleKind.Nest));
@@ -282,40 +282,40 @@ namespace DorraVel.Core
             float hz = m.ArenaHalfZ;
             const float floorY = 6.2f;
 
-            float s = ElevatorX;
-            float dz = ElevatorZ;
+            float sx = ElevatorX;
+            float sz = ElevatorZ;
             float half = ElevatorInnerHalf;
             float wall = ElevatorWall;
 
             // Outer bounds of the shaft: x from -35.3 to -30.7 and z from 23.7 to 28.3, 4.6
             // across.
-            float sMinX = s - half - wall;
-            float sMaxX = s + half + wall;
-            float sMinZ = dz - half - wall;
-            float sMaxZ = dz + half + wall;
+            float sMinX = sx - half - wall;
+            float sMaxX = sx + half + wall;
+            float sMinZ = sz - half - wall;
+            float sMaxZ = sz + half + wall;
 
             // The 3.8 car sits in a 4.0 inner shaft, leaving 0.1 on each side.
             m.Elevator = new ElevatorDef
             {
-                Center = new V3(s, 0f, dz),
+                Center = new V3(sx, 0f, sz),
                 SizeX = 3.8f,
                 SizeZ = 3.8f,
                 BottomY = 0f,
                 TopY = floorY,
-                Speed = 2.6f,
+                Speed = MatchRules.ElevatorSpeed,
             };
 
             // Shaft walls stop at 5.9, the underside of the 0.3 slab whose top is floorY.
             float wallH = floorY - ElevatorWall;
             float wallSizeX = sMaxX - sMinX;
             float wallSizeZ = sMaxZ - sMinZ;
-            AddBlock(m, s, sMaxZ - wall * 0.5f, wallSizeX, wall, wallH, AabbKind.ShaftWall);
-            AddBlock(m, s, sMinZ + wall * 0.5f, wallSizeX, wall, wallH, AabbKind.ShaftWall);
-            AddBlock(m, sMinX + wall * 0.5f, dz, wall, wallSizeZ, wallH, AabbKind.ShaftWall);
+            AddBlock(m, sx, sMaxZ - wall * 0.5f, wallSizeX, wall, wallH, AabbKind.ShaftWall);
+            AddBlock(m, sx, sMinZ + wall * 0.5f, wallSizeX, wall, wallH, AabbKind.ShaftWall);
+            AddBlock(m, sMinX + wall * 0.5f, sz, wall, wallSizeZ, wallH, AabbKind.ShaftWall);
             // The +x side is split into two 1.1 pieces, z from 23.7 to 24.8 and from 27.2 to 28.3.
             // This leaves a 2.4 opening on that side.
-            AddBlock(m, sMaxX - wall * 0.5f, dz - 1.75f, wall, 1.1f, wallH, AabbKind.ShaftWall);
-            AddBlock(m, sMaxX - wall * 0.5f, dz + 1.75f, wall, 1.1f, wallH, AabbKind.ShaftWall);
+            AddBlock(m, sMaxX - wall * 0.5f, sz - 1.75f, wall, 1.1f, wallH, AabbKind.ShaftWall);
+            AddBlock(m, sMaxX - wall * 0.5f, sz + 1.75f, wall, 1.1f, wallH, AabbKind.ShaftWall);
 
             const float slabY = floorY - ElevatorWall;
             // Four slabs tile the upper floor around the shaft: north z 28.3 to 40, south z -40 to
@@ -323,8 +323,8 @@ namespace DorraVel.Core
             // the 4.6 square over the shaft.
             AddBlockAt(m, 0f, (sMaxZ + hz) * 0.5f, 2f * hx, hz - sMaxZ, slabY, ElevatorWall, AabbKind.Floor);
             AddBlockAt(m, 0f, (sMinZ - hz) * 0.5f, 2f * hx, sMinZ + hz, slabY, ElevatorWall, AabbKind.Floor);
-            AddBlockAt(m, (sMinX - hx) * 0.5f, dz, sMinX + hx, wallSizeZ, slabY, ElevatorWall, AabbKind.Floor);
-            AddBlockAt(m, (sMaxX + hx) * 0.5f, dz, hx - sMaxX, wallSizeZ, slabY, ElevatorWall, AabbKind.Floor);
+            AddBlockAt(m, (sMinX - hx) * 0.5f, sz, sMinX + hx, wallSizeZ, slabY, ElevatorWall, AabbKind.Floor);
+            AddBlockAt(m, (sMaxX + hx) * 0.5f, sz, hx - sMaxX, wallSizeZ, slabY, ElevatorWall, AabbKind.Floor);
 
             AddBlockAt(m, 8f, 18f, 3.2f, 2.4f, floorY, 4.2f, AabbKind.Rack);
             AddBlockAt(m, -8f, -18f, 3.2f, 2.4f, floorY, 4.2f, AabbKind.Rack);
@@ -344,15 +344,15 @@ namespace DorraVel.Core
             m.Rooms.Add(new RoomDef("上层机房", -hx, -hz, hx, hz, 1));
 
             // Upper spawns use y = floorY, the slab top.
-            m.CheeseSpawns.Add(new V3(-10f, 6.2f, 15f));
-            m.CheeseSpawns.Add(new V3(18f, 6.2f, -12f));
-            m.Rockets.Add(new V3(28f, 6.2f, 30f));
-            m.Rockets.Add(new V3(-28f, 6.2f, -30f));
-            m.ExpCakeSpawns.Add(new V3(5f, 6.2f, 33f));
-            m.ItemSpots.Add(new ItemSpot(12f, 6.2f, 25f, ItemKind.Ice));
-            m.ItemSpots.Add(new ItemSpot(-15f, 6.2f, -25f, ItemKind.Firecracker));
-            m.ItemSpots.Add(new ItemSpot(25f, 6.2f, 8f, ItemKind.MouseTrap));
-            m.ItemSpots.Add(new ItemSpot(-25f, 6.2f, 5f, ItemKind.Milk));
+            m.CheeseSpawns.Add(new V3(-10f, floorY, 15f));
+            m.CheeseSpawns.Add(new V3(18f, floorY, -12f));
+            m.Rockets.Add(new V3(28f, floorY, 30f));
+            m.Rockets.Add(new V3(-28f, floorY, -30f));
+            m.ExpCakeSpawns.Add(new V3(5f, floorY, 33f));
+            m.ItemSpots.Add(new ItemSpot(12f, floorY, 25f, ItemKind.Ice));
+            m.ItemSpots.Add(new ItemSpot(-15f, floorY, -25f, ItemKind.Firecracker));
+            m.ItemSpots.Add(new ItemSpot(25f, floorY, 8f, ItemKind.MouseTrap));
+            m.ItemSpots.Add(new ItemSpot(-25f, floorY, 5f, ItemKind.Milk));
         }
 
         public static Aabb AddBlock(MatchMap m, float cx, float cz, float sizeX, float sizeZ, float height, AabbKind kind)

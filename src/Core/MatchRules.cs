@@ -75,10 +75,7 @@ namespace DorraVel.Core
         public static readonly float PushRateBase = 100f / CheesePushDuration;
         [Pending] public static readonly float CheeseCarrySpeedMul = 0.62f;
 
-        /// <summary>
-        /// Evaluates to 180.
-        /// </summary>
-        public static readonly float PushGlobalSlowWindow = 0.18f * 1000f;
+        public static readonly float PushGlobalSlowWindow = 180f;
         public static readonly float PushGlobalSlowMul = 0.8f;
         public static readonly float PushGlobalFastMul = 1.2f;
 
@@ -104,13 +101,10 @@ namespace DorraVel.Core
         [Pending] public static readonly float RiftPlateUseRadius = 2f;
         [Pending] public static readonly float RiftCatWarpRadius = 3f;
 
-        /// <summary>
-        /// These four evaluate to 3, 5, 7 and 4.
-        /// </summary>
-        public static readonly float RiftDamage_Ice = 3 * 1f;
-        public static readonly float RiftDamage_Plate = 5 * 1f;
+        public static readonly float RiftDamage_Ice = 3f;
+        public static readonly float RiftDamage_Plate = 5f;
         public static readonly float RiftDamage_Firecracker = 7f;
-        public static readonly float RiftDamage_FirecrackerBundle = 4 * 1f;
+        public static readonly float RiftDamage_FirecrackerBundle = 4f;
 
         public static readonly float RocketInitialTimer = 60f;
         public static readonly float RocketBindPenalty = 10f;
@@ -221,10 +215,7 @@ namespace DorraVel.Core
         public static readonly int ScoreRatBound = -3;
         public static readonly int ScoreRatHammerCat = 10;
         public static readonly int ScoreRatRescue = 20;
-        /// <summary>
-        /// Evaluates to 5.
-        /// </summary>
-        public static readonly int ScoreRatRiftDamage = 1 * 5;
+        public static readonly int ScoreRatRiftDamage = 5;
         public static readonly int ScoreRatEscape = 100;
         public static readonly int ScoreRatLaunched = 0;
         public static readonly int ScoreCatDown = 5;

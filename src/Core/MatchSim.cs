@@ -877,8 +877,8 @@ namespace DorraVel.Core
                     }
                     else if (cmd.InteractPressed && Phase == MatchPhase.Transport)
                     {
-                        Hole nest = EmptyHoleNear(a.Pos, MatchRules.CheeseHoleInsertRadius);
-                        if (nest != null) PlaceCheeseInto(a, nest);
+                        Hole hole = EmptyHoleNear(a.Pos, MatchRules.CheeseHoleInsertRadius);
+                        if (hole != null) PlaceCheeseInto(a, hole);
                     }
                     continue;
                 }
@@ -935,10 +935,10 @@ namespace DorraVel.Core
             a.CarriedCheeseId = -1;
             // Landing within insert range of an empty field hole inserts the cheese. Unlike
             // PlaceCheeseInto, nobody is set as its pusher.
-            Hole nest = EmptyHoleNear(drop, MatchRules.CheeseHoleInsertRadius);
-            if (nest != null)
+            Hole hole = EmptyHoleNear(drop, MatchRules.CheeseHoleInsertRadius);
+            if (hole != null)
             {
-                c.State = CheeseState.Inserted; c.HoleId = nest.Id; nest.CheeseId = c.Id;
+                c.State = CheeseState.Inserted; c.HoleId = hole.Id; hole.CheeseId = c.Id;
             }
             else
             {
@@ -1379,28 +1379,28 @@ namespace DorraVel.Core
                 Emit("RAT_BIND_CANCEL", reason, cat.Id, rat);
         }
 
-        void BindRatToRocket(Agent cat, Rocket an)
+        void BindRatToRocket(Agent cat, Rocket rocket)
         {
             Agent rat = Find(cat.CarriedAgentId);
-            if (rat == null || !an.Usable) { CancelBind(cat, "目标已失效，绑定取消"); return; }
+            if (rat == null || !rocket.Usable) { CancelBind(cat, "目标已失效，绑定取消"); return; }
             // The timer starts at RocketInitialTimer on the rocket's first bind only. Every bind
             // then subtracts RocketBindPenalty, floored at 0. Worked: initial 30 and penalty 5
             // give 25 on the first bind; a rat rescued at 12 and bound again on that rocket starts
             // at 7.
-            if (!an.TimerStarted) { an.Timer = MatchRules.RocketInitialTimer; an.TimerStarted = true; }
-            an.Timer = Math.Max(0f, an.Timer - MatchRules.RocketBindPenalty);
-            an.BoundAgentId = rat.Id;
-            rat.State = AgentState.Bound; rat.BoundRocketId = an.Id; rat.CarriedByAgentId = -1;
+            if (!rocket.TimerStarted) { rocket.Timer = MatchRules.RocketInitialTimer; rocket.TimerStarted = true; }
+            rocket.Timer = Math.Max(0f, rocket.Timer - MatchRules.RocketBindPenalty);
+            rocket.BoundAgentId = rat.Id;
+            rat.State = AgentState.Bound; rat.BoundRocketId = rocket.Id; rat.CarriedByAgentId = -1;
             rat.GrabStrugglePct = 0; rat.StruggleHeld = false; rat.RescueProgress = 0f;
             rat.RocketStruggleLeft = MatchRules.RocketStruggleTimes;
             rat.RocketStruggleProgress = 0f;
             // Rescuers still attached to this rocket are detached.
-            for (int q = 0; q < Agents.Count; q++) if (Agents[q].RescuingRocketId == an.Id) Agents[q].RescuingRocketId = -1;
+            for (int q = 0; q < Agents.Count; q++) if (Agents[q].RescuingRocketId == rocket.Id) Agents[q].RescuingRocketId = -1;
             cat.CarriedAgentId = -1; cat.BindingRocketId = -1; cat.BindProgress = 0f;
             cat.Exp += 200f;
             AddScore(cat, MatchRules.ScoreCatBind, "绑上火箭");
             AddScore(rat, MatchRules.ScoreRatBound, "被绑上火箭");
-            Emit("RAT_BOUND", "绑定至火箭", cat.Id, rat.Id, an.Timer);
+            Emit("RAT_BOUND", "绑定至火箭", cat.Id, rat.Id, rocket.Timer);
         }
 
         void Down(Agent r, int sourceId = -1)
@@ -2004,7 +2004,6 @@ namespace DorraVel.Core
                 return false;
             }
 
-            float bottom = ground;
             // 飞进阻挡体或关着的门即视为撞墙
             bool hitWall = false;
             for (int i = 0; i < Map.Blockers.Count; i++)
@@ -2025,11 +2024,11 @@ namespace DorraVel.Core
                     hitWall = true; break;
                 }
             }
-            if (hitWall || next.y <= bottom)
+            if (hitWall || next.y <= ground)
             {
                 // Impact keeps the last x and z before the wall or ground, so an ice patch does
                 // not form at the point inside the blocker.
-                V3 impact = new V3(p.Pos.x, bottom, p.Pos.z);
+                V3 impact = new V3(p.Pos.x, ground, p.Pos.z);
                 if (p.Kind == ItemKind.Ice)
                 {
                     SpawnIcePatch(impact, p.OwnerId);
