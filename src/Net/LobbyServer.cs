@@ -55,13 +55,12 @@ namespace DorraVel.Net
         private readonly Dictionary<NetPeer, string> _nameOf = new Dictionary<NetPeer, string>();
         // 上一次收到这条连接上任何包的时间（本地秒）。Debug 观测用：让"为什么掉线"不只有一句"找不到主机"。
         private readonly Dictionary<NetPeer, double> _lastRecvOf = new Dictionary<NetPeer, double>();
-        private readonly Dictionary<NetPeer, double> _handshakeDeadline = new Dictionary<NetPeer, double>();
+        private readonly Dictionary<NetPeer, double> _handshakeStart = new Dictionary<NetPeer, double>();
         private readonly Dictionary<NetPeer, double> _rejectDeadline = new Dictionary<NetPeer, double>();
         private readonly NetDataWriter _writer = new NetDataWriter();
         private readonly NetDataWriter _roomWriter = new NetDataWriter();
         private readonly List<RoomInfo> _buffer = new List<RoomInfo>();
         private readonly Stopwatch _clock = Stopwatch.StartNew();
-        private readonly List<NetPeer> _scratchPeers = new List<NetPeer>(4);
         private readonly StringBuilder _sig = new StringBuilder(64);
         private string _lastSig = "";
         private readonly List<NetPeer> _peers = new List<NetPeer>();
@@ -99,14 +98,14 @@ namespace DorraVel.Net
         /// Only clients sending this exact key are accepted. Anyone else never reaches
         /// OnPeerConnected.
         /// </summary>
-        private void OnConnectionRequest(ConnectionRequest request) { request.AcceptIfKey("DorraVel.v1"); }
+        private void OnConnectionRequest(ConnectionRequest request) { request.AcceptIfKey(MatchServer.AppKey); }
 
         private void OnPeerConnected(NetPeer peer)
         {
             // 第一条包必须是 Hello 握手（身份 + 协议版本）；迟迟不发就直接断开。
             // 这是大厅**自己的**握手计时，从连上的那一刻开始算。
-            if (!_handshakeDeadline.ContainsKey(peer))
-                _handshakeDeadline[peer] = _clock.Elapsed.TotalSeconds;
+            if (!_handshakeStart.ContainsKey(peer))
+                _handshakeStart[peer] = _clock.Elapsed.TotalSeconds;
         }
 
         private void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
@@ -123,7 +122,7 @@ namespace DorraVel.Net
                 _nameOf.Remove(peer);
             }
             _lastRecvOf.Remove(peer);
-            _handshakeDeadline.Remove(peer);
+            _handshakeStart.Remove(peer);
             _rejectDeadline.Remove(peer);
             // Remove from every table here, because every disconnect path ends in this event.
             _peers.Remove(peer);
@@ -143,11 +142,11 @@ namespace DorraVel.Net
                 // An older client sends no version field; with fewer than 4 bytes left it counts
                 // as version 0 and is rejected below.
                 int clientProto = reader.AvailableBytes >= sizeof(int) ? reader.GetInt() : 0; // 0 = 老客户端，没这个字段
-                if (clientProto != 5)
+                if (clientProto != NetProtocol.WireVersion)
                 {
                     // 版本不一致 = 大厅和游戏客户端是两个独立构建，改了哪边忘了另一边。
                     // 不拦的话对方会静默收到编码错位的房间列表/加入响应——这里大声拒绝。
-                    Reject(peer, "大厅与服务端协议版本不一致（服务端 v" + 5 + " / 客户端 v" + clientProto + "）"); return;
+                    Reject(peer, "大厅与服务端协议版本不一致（服务端 v" + NetProtocol.WireVersion + " / 客户端 v" + clientProto + "）"); return;
                 }
                 bool authed = _ticketMode == TicketMode.Jwt
                     ? TicketVerifier.TryVerifyJwt(token, _secret, out int jUid, out string jName, out string jErr)
@@ -156,12 +155,12 @@ namespace DorraVel.Net
 
                 // Clear the timer before anything else can run, so an authenticated peer is never
                 // dropped by the 8s handshake check.
-                _handshakeDeadline.Remove(peer);
+                _handshakeStart.Remove(peer);
                 _uidOf[peer] = jUid;
                 _nameOf[peer] = jName ?? "";
                 // The peer is not in _peers until SendRoomList below adds it, hence the +1.
                 Console.WriteLine("  [大厅] 接入 " + jName + "(" + jUid + ") · 在场 " + (_peers.Count + 1));
-                NetSerialize.WriteWelcome(_writer, mode: 0, seat: 0, uid: jUid, name: jName, mapName: "", isHost: false, roomName: "");
+                NetSerialize.WriteWelcome(_writer, mode: ModeLobby, seat: 0, uid: jUid, name: jName, mapName: "", isHost: false, roomName: "");
                 peer.Send(_writer, DeliveryMethod.ReliableOrdered);
                 SendRoomList(peer);
             }
@@ -175,12 +174,12 @@ namespace DorraVel.Net
                     return; // 没过握手就别说话
                 }
                 byte cmd = reader.GetByte();
-                Console.WriteLine("  [大厅] 指令 " + NameOf(peer) + " · " + (cmd == 1 ? "创建" : cmd == 2 ? "加入" : cmd == 3 ? "刷新" : "未知#" + cmd));
+                Console.WriteLine("  [大厅] 指令 " + NameOf(peer) + " · " + (cmd == RoomOps.Create ? "创建" : cmd == RoomOps.Join ? "加入" : cmd == RoomOps.Refresh ? "刷新" : "未知#" + cmd));
                 switch (cmd)
                 {
-                    case 1: HandleCreate(peer, reader.GetString()); break;
-                    case 2: HandleJoin(peer, reader.GetInt()); break;
-                    case 3: SendRoomList(peer); break;
+                    case RoomOps.Create: HandleCreate(peer, reader.GetString()); break;
+                    case RoomOps.Join: HandleJoin(peer, reader.GetInt()); break;
+                    case RoomOps.Refresh: SendRoomList(peer); break;
                 }
             }
         }
@@ -252,8 +251,7 @@ namespace DorraVel.Net
             if (target.Server == null) { SendJoin(peer, roomId, 0, "房间正在关闭"); return; }
             // 已开局的房不让中途进；满员的房也不让进。
             if (target.Server.Running) { SendJoin(peer, roomId, 0, "这局已经开始了，等它结束再进"); return; }
-            // 5 is the seat count also shown in the room list (Seats) and in Describe.
-            if (target.Server.HumanCount >= 5) { SendJoin(peer, roomId, 0, "房间满了（5/5）"); return; }
+            if (target.Server.HumanCount >= MatchServer.MaxSeats) { SendJoin(peer, roomId, 0, "房间满了（5/5）"); return; }
             SendJoin(peer, target.Id, target.Port, null);
         }
 
@@ -359,7 +357,7 @@ namespace DorraVel.Net
             {
                 RoomEntry r = _rooms[i];
                 if (r.Server == null) continue;
-                _buffer.Add(new RoomInfo { Id = r.Id, Name = r.Name, Humans = r.Server.HumanCount, Seats = 5, Started = r.Server.Running });
+                _buffer.Add(new RoomInfo { Id = r.Id, Name = r.Name, Humans = r.Server.HumanCount, Seats = MatchServer.MaxSeats, Started = r.Server.Running });
             }
         }
 
@@ -389,15 +387,14 @@ namespace DorraVel.Net
 
         private void ExpireHandshakes()
         {
-            if (_handshakeDeadline.Count == 0) return;
-            // The dictionary holds connect times, not deadlines. A peer expires once 8s have
-            // passed since it connected.
+            if (_handshakeStart.Count == 0) return;
+            // A peer expires once 8s have passed since it connected.
             float now = (float)_clock.Elapsed.TotalSeconds;
             List<NetPeer> expired = null;
-            foreach (var kv in _handshakeDeadline)
+            foreach (var kv in _handshakeStart)
                 if (now - kv.Value >= HandshakeTimeout) { (expired ??= new List<NetPeer>()).Add(kv.Key); }
             if (expired == null) return;
-            for (int i = 0; i < expired.Count; i++) { expired[i].Disconnect(); _handshakeDeadline.Remove(expired[i]); }
+            for (int i = 0; i < expired.Count; i++) { expired[i].Disconnect(); _handshakeStart.Remove(expired[i]); }
         }
 
         private void Reject(NetPeer peer, string reason)
@@ -408,7 +405,7 @@ namespace DorraVel.Net
             peer.Send(_writer, DeliveryMethod.ReliableOrdered);
             // Drop the handshake timer so the 8s check cannot disconnect before the 0.5s flush
             // delivers the reason.
-            _handshakeDeadline.Remove(peer);
+            _handshakeStart.Remove(peer);
             // 缓冲一小段时间再断开，避免"刚发 Reject 紧接着 Disconnect"导致原因还没送达
             _rejectDeadline[peer] = _clock.Elapsed.TotalSeconds + RejectFlushGrace;
         }
@@ -434,7 +431,7 @@ namespace DorraVel.Net
                 RoomEntry r = _rooms[i];
                 if (i > 0) sb.Append(" · ");
                 sb.Append('#').Append(r.Id).Append('「').Append(r.Name).Append("」")
-                    .Append(r.Server != null ? r.Server.HumanCount : 0).Append('/').Append(5)
+                    .Append(r.Server != null ? r.Server.HumanCount : 0).Append('/').Append(MatchServer.MaxSeats)
                     .Append(r.Server != null && r.Server.Running ? " 进行中" : " 等待")
                     .Append(" :").Append(r.Port);
             }

@@ -43,7 +43,7 @@ namespace DorraVel.Net
                 yield break;
             }
 
-            // §表单编码：URL 式手拼，值内特殊字符全部转义（括号/&/= 等一个都不能漏）。
+            // 表单编码：URL 式手拼，值内特殊字符全部转义（括号/&/= 等一个都不能漏）。
             var form = "username=" + Uri.EscapeDataString(identifier) +
                        "&password=" + Uri.EscapeDataString(password);
             // EscapeDataString leaves only ASCII, and a '+' in the password becomes %2B, so it is

@@ -199,7 +199,7 @@ namespace DorraVel.Net
             }
             // This key string goes out with the connect request, so the server receives exactly
             // this text.
-            _server = _net.Connect(host, port, "DorraVel.v1");
+            _server = _net.Connect(host, port, MatchServer.AppKey);
             if (_server == null) LastError = "无法发起连接";
         }
 
@@ -281,7 +281,7 @@ namespace DorraVel.Net
         public bool RequestRoomList()
         {
             if (!InLobby) return false;
-            _writer.Reset(); _writer.Put((byte)NetOp.RoomCmd); _writer.Put((byte)3);   // 列表
+            _writer.Reset(); _writer.Put((byte)NetOp.RoomCmd); _writer.Put(RoomOps.Refresh);   // 列表
             _server.Send(_writer, DeliveryMethod.ReliableOrdered);
             return true;
         }
@@ -290,7 +290,7 @@ namespace DorraVel.Net
             if (!InLobby) return false;
             // The name is cut to 16 UTF-16 chars, and null is sent as an empty string.
             if (name != null && name.Length > 16) name = name.Substring(0, 16);
-            _writer.Reset(); _writer.Put((byte)NetOp.RoomCmd); _writer.Put((byte)1);   // 建房
+            _writer.Reset(); _writer.Put((byte)NetOp.RoomCmd); _writer.Put(RoomOps.Create);   // 建房
             _writer.Put(name ?? "");
             _server.Send(_writer, DeliveryMethod.ReliableOrdered);
             return true;
@@ -298,7 +298,7 @@ namespace DorraVel.Net
         public bool JoinRoom(int roomId)
         {
             if (!InLobby) return false;
-            _writer.Reset(); _writer.Put((byte)NetOp.RoomCmd); _writer.Put((byte)2);   // 入房
+            _writer.Reset(); _writer.Put((byte)NetOp.RoomCmd); _writer.Put(RoomOps.Join);   // 入房
             _writer.Put(roomId);
             _server.Send(_writer, DeliveryMethod.ReliableOrdered);
             return true;

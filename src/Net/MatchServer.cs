@@ -58,10 +58,10 @@ namespace DorraVel.Net
         private NetPeer _hostPeer; // 房主 = 第一个完成 Hello 的连接；离开后按席位号顺延给下一位真人
         private readonly Dictionary<int, NetPeer> _peerOfSeat = new Dictionary<int, NetPeer>();
         private readonly Dictionary<int, string> _nameOfSeat = new Dictionary<int, string>();
-        // 🆕 准备就绪状态（开局前；开局后值失去意义）
+        // 准备就绪状态（开局前；开局后值失去意义）
         private readonly Dictionary<int, bool> _readyOfSeat = new Dictionary<int, bool>();
         // 连接建立的时刻（秒表秒数），超过 HandshakeTimeout 还没发 Hello 就断开
-        private readonly Dictionary<NetPeer, float> _handshakeDeadline = new Dictionary<NetPeer, float>();
+        private readonly Dictionary<NetPeer, float> _handshakeStart = new Dictionary<NetPeer, float>();
         private readonly Dictionary<int, AgentCommand> _commands = new Dictionary<int, AgentCommand>();
         // 被拒的连接若立刻 Disconnect，Reject 包就发不出去。攒到这儿，到点再断。
         private readonly Dictionary<NetPeer, double> _rejectDeadline = new Dictionary<NetPeer, double>();
@@ -375,17 +375,15 @@ namespace DorraVel.Net
             // AcceptIfKey returns null when the key does not match, and by then the library has
             // already rejected the request.
             if (peer == null) return;
-            // This stores the connect time, not a deadline. ExpireHandshakes adds
-            // HandshakeTimeout.
-            _handshakeDeadline[peer] = (float)_clock.Elapsed.TotalSeconds;
+            _handshakeStart[peer] = (float)_clock.Elapsed.TotalSeconds;
         }
 
         private void OnPeerConnected(NetPeer peer)
         {
             // The time is filled in only when the request handler did not record one, so the
             // earlier time is kept.
-            if (!_handshakeDeadline.ContainsKey(peer))
-                _handshakeDeadline[peer] = (float)_clock.Elapsed.TotalSeconds;
+            if (!_handshakeStart.ContainsKey(peer))
+                _handshakeStart[peer] = (float)_clock.Elapsed.TotalSeconds;
         }
 
         private void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
@@ -413,7 +411,7 @@ namespace DorraVel.Net
             }
             // These removals run for every peer, seated or not, so rejected, kicked and timed-out
             // connections leave no entries behind.
-            _handshakeDeadline.Remove(peer);
+            _handshakeStart.Remove(peer);
             _rejectDeadline.Remove(peer);
             _kickDeadline.Remove(peer);
             _lastRecvOf.Remove(peer);
@@ -485,13 +483,13 @@ namespace DorraVel.Net
                 if (seat >= 0 && seat < _seatHadHuman.Length) _seatHadHuman[seat] = true;
                 // ExpireHandshakes also skips seated peers, but removing the entry here ends the
                 // timer at once.
-                _handshakeDeadline.Remove(peer);
+                _handshakeStart.Remove(peer);
                 _nameOfSeat[seat] = playerName ?? "";
                 _readyOfSeat[seat] = false;
                 // The first peer to finish Hello becomes host, and later joins do not take that
                 // over.
                 if (_hostPeer == null) _hostPeer = peer;
-                NetSerialize.WriteWelcome(_writer, (byte)1, (byte)seat, playerId, playerName ?? "", _map.Name,
+                NetSerialize.WriteWelcome(_writer, NetMode.Room, (byte)seat, playerId, playerName ?? "", _map.Name,
                     _hostPeer == peer, RoomName);
                 peer.Send(_writer, DeliveryMethod.ReliableOrdered);
                 // Welcome reaches the newcomer before the roster because both go on the same
@@ -690,7 +688,7 @@ namespace DorraVel.Net
             peer.Send(_writer, DeliveryMethod.ReliableOrdered);
             // The handshake timer is dropped so that the reject grace, not the timeout,
             // disconnects the peer.
-            _handshakeDeadline.Remove(peer);
+            _handshakeStart.Remove(peer);
             // FlushRejects disconnects the peer 0.5 s later, which gives the Reject packet time to
             // leave.
             _rejectDeadline[peer] = _clock.Elapsed.TotalSeconds + RejectFlushGrace;
@@ -740,10 +738,10 @@ namespace DorraVel.Net
 
         private void ExpireHandshakes()
         {
-            if (_handshakeDeadline.Count == 0) return;
+            if (_handshakeStart.Count == 0) return;
             float now = (float)_clock.Elapsed.TotalSeconds;
             List<NetPeer> expired = null;
-            foreach (var kv in _handshakeDeadline)
+            foreach (var kv in _handshakeStart)
             {
                 // This compares the time elapsed since connect, and peers that took a seat are
                 // never expired.
@@ -755,7 +753,7 @@ namespace DorraVel.Net
             for (int i = 0; i < expired.Count; ++i)
             {
                 expired[i].Disconnect();
-                _handshakeDeadline.Remove(expired[i]);
+                _handshakeStart.Remove(expired[i]);
             }
         }
 

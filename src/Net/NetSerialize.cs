@@ -28,10 +28,9 @@ namespace DorraVel.Net
             // Every Write method resets and builds one whole frame, so the returned Length is the
             // frame size. If PutLen throws partway, the writer holds a partial frame.
             w.Reset();
-            // The leading byte is the frame kind: snapshot 5, command 4, events 7, welcome 2,
-            // lobby 8, room list 11, room join 12. The Read methods start after it, so the caller
-            // consumes it before dispatch.
-            w.Put((byte)5);
+            // The leading byte is the frame kind (NetOp). The Read methods start after it, so the
+            // caller consumes it before dispatch.
+            w.Put((byte)NetOp.Snapshot);
             // From here on, field order and width must match ReadSnapshotInto exactly. There is no
             // version or field tag, so one mismatched Put shifts every later read.
             w.Put(sim.Tick);
@@ -403,9 +402,7 @@ namespace DorraVel.Net
                 p.Kind = (ItemKind)r.GetByte();
                 p.Pos = new V3(r.GetFloat(), r.GetFloat(), r.GetFloat());
                 var owner = r.GetByte();
-                // MaxListLength is 255 here, the same value the writer sends for "no owner", so
-                // changing the list limit would also change how owners decode.
-                p.OwnerId = owner == MaxListLength ? -1 : owner;
+                p.OwnerId = owner == 255 ? -1 : owner;
                 p.Fuse = r.GetFloat();
                 p.Landed = r.GetBool();
                 p.Life = r.GetFloat();
@@ -522,7 +519,7 @@ namespace DorraVel.Net
         {
             w.Reset();
             // The frame is 24 bytes: kind 1, tick 4, Move 8, Aim 8, flags 1, two targets 2.
-            w.Put((byte)4);
+            w.Put((byte)NetOp.Command);
             w.Put(clientTick);
             // Only x and z of Move and Aim are sent, and ReadCommand sets y to 0.
             w.Put(cmd.Move.x); w.Put(cmd.Move.z);
@@ -573,7 +570,7 @@ namespace DorraVel.Net
         public static void WriteEvents(NetDataWriter w, List<MatchEvent> events)
         {
             w.Reset();
-            w.Put((byte)7);
+            w.Put((byte)NetOp.Events);
             // Past 255 the extra events are dropped silently, unlike snapshot lists, which throw.
             var n = events.Count > MaxListLength ? MaxListLength : events.Count;
             w.Put((byte)n);
@@ -618,15 +615,15 @@ namespace DorraVel.Net
             string mapName, bool isHost, string roomName)
         {
             w.Reset();
-            w.Put((byte)2);
+            w.Put((byte)NetOp.Welcome);
             w.Put(mode);
             w.Put(seat);
             w.Put(uid);
             w.Put(name ?? "");
             w.Put(mapName ?? "");
-            // The literal is an int, so this field takes four bytes, unlike the one-byte frame
+            // WireVersion is an int, so this field takes four bytes, unlike the one-byte frame
             // kind.
-            w.Put(5);
+            w.Put(NetProtocol.WireVersion);
             w.Put(isHost);
             w.Put(roomName ?? "");
         }
@@ -636,7 +633,7 @@ namespace DorraVel.Net
         public static void WriteRoomList(NetDataWriter w, List<RoomInfo> rooms)
         {
             w.Reset();
-            w.Put((byte)11);
+            w.Put((byte)NetOp.RoomList);
             // A null room list is sent as zero rooms, and more than 255 are cut to the first 255.
             var n = rooms == null ? 0 : rooms.Count > MaxListLength ? MaxListLength : rooms.Count;
             w.Put((byte)n);
@@ -677,7 +674,7 @@ namespace DorraVel.Net
         public static void WriteRoomJoin(NetDataWriter w, int roomId, int port, string error)
         {
             w.Reset();
-            w.Put((byte)12);
+            w.Put((byte)NetOp.RoomJoin);
             w.Put(roomId);
             w.Put(port);
             w.Put(error ?? "");
@@ -694,7 +691,7 @@ namespace DorraVel.Net
             NetDataWriter w, List<LobbySeat> seats, bool started, int mySeat, bool isHost)
         {
             w.Reset();
-            w.Put((byte)8);
+            w.Put((byte)NetOp.Lobby);
             w.Put(started);
             // mySeat travels as a full int, so -1 survives, while each record's seat number below
             // is a single byte.
