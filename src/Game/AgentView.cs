@@ -83,7 +83,7 @@ namespace DorraVel.Game
       spine.GetComponent<Renderer>().sharedMaterial = CyberMaterials.Emissive(new Color(0.02f, 0.07f, 0.09f), isCat ? CyberPalette.Cyan : CyberPalette.Amber, 3.5f);
 
       // ---- 4 legs (rats: 4 legs; cats: 4 legs armoured) ----
-      int legCount = isCat ? 4 : 4;
+      int legCount = 4;
       for (int i = 0; i < legCount; i++)
       {
         var leg = GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform;

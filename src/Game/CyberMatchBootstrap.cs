@@ -41,7 +41,7 @@ namespace DorraVel.Game
         [Header("联机（Mode = Client 时生效）")]
         [Tooltip("权威服务端地址。正式入口是联机大厅（它会把已连好的客户端直接交过来），这里只是直启时的兜底")]
         public string ServerHost = "203.0.113.10";
-        public int ServerPort = 7788;
+        public int ServerPort = LobbyServer.DefaultPort;
         /// <summary>开发票据密钥。正式版留空 —— 留空才走 Lorvaro Account 登录</summary>
         [Tooltip("开发票据密钥。正式版留空 —— 留空才走 Lorvaro Account 登录")]
         public string DevTicketSecret = "";
@@ -94,7 +94,7 @@ namespace DorraVel.Game
         /// </summary>
         readonly bool[] _sent = new bool[7];
 
-        bool _camAllied;
+        bool _camTargeted;
         bool _adopted;      // 大厅已交接连好的客户端
         // 性能探针：帧率偏低时定期打日志
         int _perfFrames;
@@ -278,9 +278,9 @@ namespace DorraVel.Game
 
             // Runs once, after both the seat is known and the first snapshot has filled Agents.
             // Before that, the camera and HUD have nothing valid to point at.
-            if (Mode == MatchMode.Client && !_camAllied && _state.Agents.Count > 0 && _possessReady)
+            if (Mode == MatchMode.Client && !_camTargeted && _state.Agents.Count > 0 && _possessReady)
             {
-                _camAllied = true;
+                _camTargeted = true;
                 _cam.SetTarget(_possessed);
                 _hud.SetPossession(_possessed, _state);
             }

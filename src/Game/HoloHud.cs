@@ -139,9 +139,9 @@ namespace DorraVel.Game
             var top = Panel("PhasePanel", new Vector2(0f, 1f), new Vector2(24f, -PhaseY),
                 new Vector2(560f, 158f), CyberPalette.Cyan);
             _phaseText = Label(top, "Phase", "侦查阶段", 34, TextAnchor.UpperLeft, new Vector2(20f, -14f), new Vector2(520f, 44f), CyberPalette.Cyan);
-            _roleText  = Label(top, "Role",  "操控：赛博改造猫", 20, TextAnchor.UpperLeft, new Vector2(20f, -58f), new Vector2(520f, HpHeight), CyberPalette.Amber);
-            _cheeseText = Label(top, "Cheese", "奶酪 0 / 5", 20, TextAnchor.UpperLeft, new Vector2(20f, -86f), new Vector2(520f, HpHeight), Color.white);
-            _scoreText  = Label(top, "Score",  "积分 0", 20, TextAnchor.UpperLeft, new Vector2(20f, -114f), new Vector2(520f, HpHeight), CyberPalette.Magenta);
+            _roleText  = Label(top, "Role",  "操控：赛博改造猫", 20, TextAnchor.UpperLeft, new Vector2(20f, -58f), new Vector2(520f, 28f), CyberPalette.Amber);
+            _cheeseText = Label(top, "Cheese", "奶酪 0 / 5", 20, TextAnchor.UpperLeft, new Vector2(20f, -86f), new Vector2(520f, 28f), Color.white);
+            _scoreText  = Label(top, "Score",  "积分 0", 20, TextAnchor.UpperLeft, new Vector2(20f, -114f), new Vector2(520f, 28f), CyberPalette.Magenta);
 
             // Center-top timer.
             var timerPanel = Panel("Timer", new Vector2(0.5f, 1f), new Vector2(0f, -TopMargin),
@@ -187,9 +187,9 @@ namespace DorraVel.Game
                 new Color(0.82f, 0.9f, 0.95f));
 
             // ---- Bottom-center rift panel: only during Rift event.
-            const float gf = BottomMargin + HintHeight + 8f + HpHeight + 8f;   // just above the health panel
-            // gf is 16 + 66 + 8 + 28 + 8 = 126, the top of the health panel plus an 8 px gap.
-            _riftPanel = Panel("RiftPanel", new Vector2(0.5f, 0f), new Vector2(0f, gf),
+            const float riftBottom = BottomMargin + HintHeight + 8f + HpHeight + 8f;   // just above the health panel
+            // riftBottom is 16 + 66 + 8 + 28 + 8 = 126, the top of the health panel plus an 8 px gap.
+            _riftPanel = Panel("RiftPanel", new Vector2(0.5f, 0f), new Vector2(0f, riftBottom),
                 new Vector2(520f, RiftHeight), CyberPalette.Magenta);
             _riftPanel.gameObject.SetActive(false);
             Label(_riftPanel, "RiftTitle", "墙缝结构完整度", 17, TextAnchor.UpperLeft,
@@ -218,8 +218,7 @@ namespace DorraVel.Game
 
             // Health panel sits between the hint strip and the rift panel.
             const float hpBottom = BottomMargin + HintHeight + 8f;
-            const float hpH = 28f;
-            var hpPanel = Panel("HpPanel", new Vector2(0.5f, 0f), new Vector2(0f, hpBottom), new Vector2(360f, hpH), CyberPalette.Cyan);
+            var hpPanel = Panel("HpPanel", new Vector2(0.5f, 0f), new Vector2(0f, hpBottom), new Vector2(360f, HpHeight), CyberPalette.Cyan);
             var hpBg    = Img(hpPanel, "HpBg", new Color(0.08f, 0.08f, 0.12f, 0.95f));
             hpBg.rectTransform.anchorMin = Vector2.zero;
             hpBg.rectTransform.anchorMax = Vector2.one;
@@ -257,7 +256,7 @@ namespace DorraVel.Game
         {
             // Status and ticker text can run long; their panels grow upward to fit.
             if (FitPanel(_rightPanel, _statusText, padTop: 38f, padBottom: 14f, minHeight: 120f)
-                | FitPanel(_tickerPanel, _tickerText, padTop: 36f, padBottom: 14f, minHeight: PipsY))
+                | FitPanel(_tickerPanel, _tickerText, padTop: 36f, padBottom: 14f, minHeight: 100f))
             {
                 // A changed height moves panel rectangles, so the screen-bounds log has to be
                 // taken again.
@@ -898,8 +897,8 @@ namespace DorraVel.Game
             if (me.IsRat && st.Phase == MatchPhase.Rift)
             {
                 // Categorized by nearest plate state: only one line can appear.
-                string optionC = NearestPlateHint(st, me.Pos);
-                if (optionC != null) sb.AppendLine(optionC);
+                string plateHint = NearestPlateHint(st, me.Pos);
+                if (plateHint != null) sb.AppendLine(plateHint);
             }
 
             var items = new List<string>();
@@ -915,15 +914,15 @@ namespace DorraVel.Game
             if (items.Count > 0) sb.AppendLine(string.Join(" · ", items.ToArray()));
 
             // The active rocket state remains a countdown and progress prompt; idle slots live in footer counts.
-            int unused = 0, occupied = 0, shownB = 0, shownI = 0;
+            int burning = 0, standing = 0, shownB = 0, shownI = 0;
             for (int i = 0; i < st.Rockets.Count; i++)
             {
                 var rk = st.Rockets[i];
                 if (rk.Gone) continue;
-                occupied++;
+                standing++;
                 if (rk.Busy)
                 {
-                    unused++;
+                    burning++;
                     // At most three busy lines and two idle lines are listed, which keeps the
                     // status panel height bounded however many rockets exist.
                     if (shownB < 3)
@@ -941,8 +940,8 @@ namespace DorraVel.Game
                     sb.AppendLine("火箭 #" + rk.Id + " 待机 · 再绑剩 " + rk.Timer.ToString("F1") + "s");
                 }
             }
-            if (unused > 0) sb.AppendLine("E 救援：站住按一次即持续");
-            sb.AppendLine("待用 " + (occupied - unused) + " 座 · 燃烧 " + unused + " 座");
+            if (burning > 0) sb.AppendLine("E 救援：站住按一次即持续");
+            sb.AppendLine("待用 " + (standing - burning) + " 座 · 燃烧 " + burning + " 座");
             _statusText.text = sb.ToString();   // sampled, StringBuilder allows low allocation per sampling
             }   // end if (refreshText)
 

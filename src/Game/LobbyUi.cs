@@ -258,8 +258,8 @@ namespace DorraVel.Game
             pRt.anchorMin = new Vector2(0f, 1f);
             pRt.anchorMax = new Vector2(1f, 1f);
             pRt.pivot = new Vector2(0.5f, 1f);
-            // A width of -3*Edge is the canvas width minus 120, that is 60 on each side.
-            pRt.sizeDelta = new Vector2(-3f * Edge, 2f);
+            // A width of -120 is the canvas width minus 120, that is 60 on each side.
+            pRt.sizeDelta = new Vector2(-120f, 2f);
             pRt.anchoredPosition = new Vector2(0f, -8f);
         }
 
@@ -301,7 +301,7 @@ namespace DorraVel.Game
                 new Vector2(PanelW_R, RosterH), CyberPalette.Magenta);
             _rosterTitle = Title(_rosterPanel, "// 席位名册", CyberPalette.Magenta);
             _rosterCounter = Label(_rosterPanel, "Counter", "0/5 真人", 14, TextAnchor.UpperRight,
-                new Vector2(RosterH, -12f), new Vector2(160f, 20f), new Color(0.62f, 0.7f, 0.78f));
+                new Vector2(388f, -12f), new Vector2(160f, 20f), new Color(0.62f, 0.7f, 0.78f));
 
             // 席位卡片 + 房间行叠在同一坐标系里，靠 SetActive 切换显示
             float x = 16f;
@@ -345,10 +345,10 @@ namespace DorraVel.Game
             barRt.sizeDelta = new Vector2(3f, 0f);
             barRt.anchoredPosition = Vector2.zero;
 
-            card.Idx = Label(rt, "Idx", ("01"), 22, TextAnchor.UpperLeft, new Vector2(ColGap, -4f), new Vector2(56f, 26f), Color.white);
+            card.Idx = Label(rt, "Idx", "01", 22, TextAnchor.UpperLeft, new Vector2(ColGap, -4f), new Vector2(56f, 26f), Color.white);
             card.Faction = Label(rt, "Faction", "鼠", 12, TextAnchor.UpperLeft, new Vector2(ColGap + 1f, -34f), new Vector2(56f, 18f), new Color(0.62f, 0.72f, 0.8f));
-            card.Name = Label(rt, "Name", "— 空席位 —", 19, TextAnchor.UpperLeft, new Vector2(SeatCardH + 16f, -4f), new Vector2(258f, 26f), Color.white);
-            card.State = Label(rt, "State", "机器人", 15, TextAnchor.UpperLeft, new Vector2(SeatCardH + 16f, -34f), new Vector2(258f, 20f), CyberPalette.Amber);
+            card.Name = Label(rt, "Name", "— 空席位 —", 19, TextAnchor.UpperLeft, new Vector2(74f, -4f), new Vector2(258f, 26f), Color.white);
+            card.State = Label(rt, "State", "机器人", 15, TextAnchor.UpperLeft, new Vector2(74f, -34f), new Vector2(258f, 20f), CyberPalette.Amber);
 
             // 右侧快捷钮：房主可对真人席位改角色 / 踢出
             card.BtnRole = NeonButton(rt, "BtnRole", "改为猫", new Vector2(340f, -9f), new Vector2(92f, 40f), CyberPalette.Cyan, () => DoSetRole(index));
@@ -755,15 +755,13 @@ namespace DorraVel.Game
         private void RefreshButtons()
         {
             MatchClient c = Client;
-            // Here "authed" means Joined, that is, seated in a room, not Authed. The ready button
-            // and the in-room status line depend on it.
-            bool authed = c != null && c.Joined;
+            bool joined = c != null && c.Joined;
             bool inLobby = c != null && c.InLobby;
             bool offline = c == null || !c.Connected;
 
             SetEnabled(_btnLogin, offline && !Busy);
             SetEnabled(_btnDisconnect, c != null && (c.Connected || c.Joined));
-            SetEnabled(_btnReady, authed && (c == null || !c.MatchStarted));
+            SetEnabled(_btnReady, joined && (c == null || !c.MatchStarted));
 
             if (_readyLabel != null)
             {
@@ -772,7 +770,7 @@ namespace DorraVel.Game
                 _readyLabel.color = mine ? CyberPalette.Amber : Color.white;
                 // A ready change is logged only while in a room, and only when it differs from the
                 // last logged value. _lastMyReady is not updated outside a room.
-                if (authed && mine != _lastMyReady)
+                if (joined && mine != _lastMyReady)
                 {
                     _lastMyReady = mine;
                     PushLog(mine ? "已发送准备" : "已取消准备");
@@ -813,7 +811,7 @@ namespace DorraVel.Game
                 return;
             }
 
-            if (authed)
+            if (joined)
             {
                 int ready = 0, humans = 0;
                 for (int i = 0; i < c.Seats.Count; i++)
@@ -1127,7 +1125,7 @@ namespace DorraVel.Game
             Border(rt, new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(2f, 0f), Vector2.zero, neon * 0.9f);
             Corner(rt, new Vector2(0f, 1f), new Vector2(12f, 3f), neon);
             Corner(rt, new Vector2(0f, 0f), new Vector2(12f, 3f), neon);
-            Label(rt, "Label", label, 22, TextAnchor.MiddleCenter, Vector2.zero, new Vector2(size.x, size.y), Color.white);
+            Label(rt, "Label", label, 22, TextAnchor.MiddleCenter, Vector2.zero, size, Color.white);
             return b;
         }
 
